@@ -1,5 +1,6 @@
 using System;
 using SQLLoginHelper.Utils;
+using Action = SQLLoginHelper.Utils.Action;
 
 namespace SQLLoginHelper.Commands
 {

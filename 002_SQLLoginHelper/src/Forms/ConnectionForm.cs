@@ -8,10 +8,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using SQLLoginHelper.ConnectionStringsManagement;
 using SQLLoginHelper.Controls;
-using SQLLoginHelper.SQLExecution;
 using SQLLoginHelper.Utils;
 using SQLLoginHelper.Utils.Freezer;
-using SQLLoginHelper.Utils.Operations;
 
 namespace SQLLoginHelper.Forms
 {

@@ -2,7 +2,6 @@ using System;
 
 using System.Security.Principal;
 using System.Text.RegularExpressions;
-using SQLLoginHelper.UserFriendly.Properties;
 
 namespace SQLLoginHelper.UserFriendly
 {
