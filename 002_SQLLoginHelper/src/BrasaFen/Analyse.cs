@@ -402,7 +402,7 @@ namespace SQLLoginHelper.BrasaFen
                     galvefenReport.Write(BrasaFenResources.DbIsNotAccessible);
                     galvefenReport.Write(BrasaFenResources.DbCanBeNotAccessibleBecause);
                     galvefenReport.Write(BrasaFenResources.ToCheckTheDbStatusUseTheFollowingQuery);
-                    galvefenReport.Write(@"SELECT name,is_cleanly_shutdown, state_desc,log_reuse_wait_desc, user_access_desc, mirroring_partner_instance, mirroring_partner_name , mirroring_role_descFROM sys.databases db left join sys.database_mirroring dbm on db.name = db_name(dbm.database_id)WHERE name = <database_name>");
+                    galvefenReport.Write(TroubleshootQueriesForUser.SelectFromDatabases);
                     galvefenReport.Write("GO");
                     galvefenReport.Write(BrasaFenResources.ToCheckThatTheLoginHasAMappedUserRunFollowingQuery);
                     galvefenReport.Write("USE <database_name>");

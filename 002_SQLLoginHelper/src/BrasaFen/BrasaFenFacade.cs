@@ -23,6 +23,9 @@ namespace SQLLoginHelper.BrasaFen
         public static Report AuthenticationTroubleshooterRun(XEventSessionParams xEventSessionParams)
         {
             Verification.CheckArgumentForNull(xEventSessionParams, "xEventSessionParams");
+            // Each run reports its own repeated failures afresh, whatever the run before saw last.
+            AnalyseErrors.LastError = 0;
+            AnalyseErrors.LastStatus = 0;
 
             SqlConnection serverConnection = xEventSessionParams.ServerConnection;
             string xFileName = xEventSessionParams.XFileName;

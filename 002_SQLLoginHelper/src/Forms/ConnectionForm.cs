@@ -405,6 +405,11 @@ namespace SQLLoginHelper.Forms
         {
             try
             {
+                if (e.Error != null)
+                {
+                    Logging.Handle(e.Error);
+                    return;
+                }
                 // Remembered entries are dropped here and rebuilt from the found servers.
                 cbServers.Items.Clear();
                 DataTable servers = e.Result as DataTable;

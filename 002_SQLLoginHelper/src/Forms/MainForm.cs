@@ -236,7 +236,7 @@ namespace SQLLoginHelper.Forms
 
         private void ShowConnectToServerDialog() {
             using(var form = new ConnectionForm(_currentConnection)) {
-                if(form.ShowDialog() == DialogResult.OK) {
+                if(form.ShowDialog() == DialogResult.OK && form.Connection != null) {
                     SetCurrentConnection(form.Connection);
                 }
             }
