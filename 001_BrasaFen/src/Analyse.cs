@@ -528,7 +528,7 @@ namespace BrasaFen
                             if (DbRow["mirroring_role_desc"].ToString().Equals("MIRROR", StringComparison.OrdinalIgnoreCase)) 
 	                        {
                                 GoodDBState = false;
-                                GALVEFENReport.WriteFormat("The database is a mirror of following instance: {0}", DbRow["mirroring_role_desc"].ToString());
+                                GALVEFENReport.WriteFormat("The database is a mirror of following instance: {0}", DbRow["mirroring_partner_instance"].ToString());
 	                        }
                             if (GoodDBState)
                             {
@@ -634,7 +634,7 @@ namespace BrasaFen
                             if (DbRow["mirroring_role_desc"].ToString().Equals("MIRROR", StringComparison.OrdinalIgnoreCase))
                             {
                                 GoodDBState = false;
-                                GALVEFENReport.WriteFormat("The database is a mirror of following instance: {0}", DbRow["mirroring_role_desc"].ToString());
+                                GALVEFENReport.WriteFormat("The database is a mirror of following instance: {0}", DbRow["mirroring_partner_instance"].ToString());
                             }
                             MyReader.Close();
 

@@ -507,7 +507,7 @@ namespace SQLLoginHelper.BrasaFen
                 if (dbInfoRow["mirroring_role_desc"].ToString().Equals("MIRROR", StringComparison.OrdinalIgnoreCase))
                 {
                     fAccessible = false;
-                    galvefenReport.WriteFormat(BrasaFenResources.DbIsAMirrorOfTheDb, dbInfoRow["mirroring_role_desc"].ToString());
+                    galvefenReport.WriteFormat(BrasaFenResources.DbIsAMirrorOfTheDb, dbInfoRow["mirroring_partner_instance"].ToString());
                 }
                 if (fAccessible)
                 {
