@@ -31,29 +31,29 @@ namespace SqlServerStandIn
             if (text.Contains("select distinct f.object_name as event"))
                 ReadEvents(catalog, sql, text, results);
             else if (text.Contains("state = stop; select count(*) from sys.fn_xe_file_target_read_file"))
-                CountEvents(session, sql, text, results);
+                CountEvents(sql, text, results);
             else if (text.Contains("select err_number , err_state, count (*) from tevents"))
-                Group(session, sql, text, results, new Column("err_number", ColumnType.Int), new Column("err_state", ColumnType.Int),
+                Group(sql, results, new Column("err_number", ColumnType.Int), new Column("err_state", ColumnType.Int),
                     e => new object[] { e.Number, e.State });
             else if (text.Contains("select client_app_name, count (*) from tevents"))
-                Group(session, sql, text, results, new Column("client_app_name", ColumnType.NVarChar, 255), null,
+                Group(sql, results, new Column("client_app_name", ColumnType.NVarChar, 255), null,
                     e => new object[] { Truncate(e.AppName) });
             else if (text.Contains("select client_hostname, count (*) from tevents"))
-                Group(session, sql, text, results, new Column("client_hostname", ColumnType.NVarChar, 255), null,
+                Group(sql, results, new Column("client_hostname", ColumnType.NVarChar, 255), null,
                     e => new object[] { Truncate(e.HostName) });
             else if (text.Contains("select coalesce(username, session_nt_username), count (*) from tevents"))
-                Group(session, sql, text, results, new Column("", ColumnType.NVarChar, 255), null,
+                Group(sql, results, new Column("", ColumnType.NVarChar, 255), null,
                     e => new object[] { Truncate(e.UserName ?? e.SessionNtUserName) });
             else if (text.Contains("while (select count(*) from sys.fn_xe_file_target_read_file("))
-                WaitForEvent(session, sql, text, waitForAttention);
+                WaitForEvent(sql, waitForAttention);
             else if (text.Contains("create event session [" + SessionPrefix))
                 CreateSession(catalog, session, sql, text, results);
             else if (text.Contains("drop event session [" + SessionPrefix))
                 CleanUp(catalog, session, text, results);
             else if (text.StartsWith("if not exists(") && text.Contains("on server state = start"))
-                StartSession(session, text, results);
+                StartSession(text, results);
             else if (text.Contains("select max(convert(xml, record).value('(/record/@id)[1]','int'))"))
-                RingBufferMax(session, results);
+                RingBufferMax(results);
             else if (text.Contains("from sys.sysfiles where name = 'mastlog'"))
                 MasterLog(catalog, session, text, results);
             else if (Regex.IsMatch(text, @"^use (\[[^\]]+\]|[^\s;\[\]]+);?$"))
@@ -153,7 +153,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Q04: start the session unless it runs.</summary>
-        private static void StartSession(Session session, string text, List<Result> results)
+        private static void StartSession(string text, List<Result> results)
         {
             string name = SessionName(text);
             if (!Events.IsRunning(name))
@@ -171,7 +171,7 @@ namespace SqlServerStandIn
 
         // ---- Q05: the newest security ring-buffer record ----
 
-        private static void RingBufferMax(Session session, List<Result> results)
+        private static void RingBufferMax(List<Result> results)
         {
             var rs = new ResultSet();
             rs.Columns.Add(new Column("", ColumnType.Int));
@@ -191,7 +191,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Q06: wait until the file target holds an event, or until the client's attention.</summary>
-        private static void WaitForEvent(Session session, string sql, string text, Func<int, bool> waitForAttention)
+        private static void WaitForEvent(string sql, Func<int, bool> waitForAttention)
         {
             while (TargetEvents(sql).Count == 0)
                 if (waitForAttention(200))
@@ -268,7 +268,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Q08: stop the session, then count the login-failure events.</summary>
-        private static void CountEvents(Session session, string sql, string text, List<Result> results)
+        private static void CountEvents(string sql, string text, List<Result> results)
         {
             StopIfRunning(text);
             var rs = new ResultSet();
@@ -278,8 +278,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Q09-Q12: the counted events grouped by one or two keys, with their counts.</summary>
-        private static void Group(Session session, string sql, string text, List<Result> results,
-            Column first, Column second, Func<LoginEvent, object[]> key)
+        private static void Group(string sql, List<Result> results, Column first, Column second, Func<LoginEvent, object[]> key)
         {
             var rs = new ResultSet();
             rs.Columns.Add(first);
