@@ -62,7 +62,7 @@ namespace Tests
                 string printed = run.Finish();
 
                 Assert.Contains("The following SQL Server logins exist on this instance:", printed);
-                Assert.Contains("Did you mean this login:\r\nbob", printed.Replace("\r\n", "\n").Replace("\n", "\r\n"));
+                Assert.Contains("Did you mean this login:" + Environment.NewLine + "bob", printed);
                 Assert.Contains("The password supplied for login 'bob' is incorrect.", printed);
                 Assert.Contains("Database Salse does not exist on this instance.", printed);
                 Assert.Contains("Did you mean this database?", printed);

@@ -20,9 +20,9 @@ namespace Tests
         }
 
         [Fact]
-        public void UsageIsPrintedForHelpAndForAWrongSecondArgument()
+        public void UsageIsPrintedForHelpAWrongSecondArgumentAndNoArgument()
         {
-            foreach (var args in new[] { new[] { "/?" }, new[] { "Server=x", "-m" } })
+            foreach (var args in new[] { new[] { "/?" }, new[] { "Server=x", "-m" }, new string[0] })
             {
                 var printed = RunMain(args);
                 Assert.StartsWith("Usage: BrasaFen.exe connection_string [-M]", printed);

@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlClient;
 using SQLLoginHelper.BrasaFen;
 using Xunit;
@@ -70,7 +71,7 @@ namespace Tests
                 Assert.Equal(18456, _server.FailLogin("bobb", "x"));
                 string report = BrasaFenFacade.AuthenticationTroubleshooterRun(session).GalvefenReport.GetContent();
 
-                Assert.Contains(BrasaFenResources.DidYouMeanThisLogin + "\r\nbob", report.Replace("\r\n", "\n").Replace("\n", "\r\n"));
+                Assert.Contains(BrasaFenResources.DidYouMeanThisLogin + Environment.NewLine + "bob", report);
                 Assert.Contains(string.Format(BrasaFenResources.YouMustUseTrustedConnectionToLoginAs, @"'CONTOSO\alice'"), report);
                 Assert.Contains(string.Format(BrasaFenResources.LoginDisabledAndPasswordIsIncorrect, "'carol'"), report);
                 Assert.Contains(string.Format(BrasaFenResources.LoginIsDisabled, "'carol'"), report);

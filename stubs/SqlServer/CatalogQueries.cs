@@ -310,6 +310,10 @@ namespace SqlServerStandIn
                 default:
                     throw new SqlServerError(945, 2, 14, "Database '" + db.Name + "' cannot be opened due to inaccessible files or insufficient memory or disk space.  See the SQL Server errorlog for details.");
             }
+            var login = catalog.FindPrincipal(session.UserName);
+            if (login == null || !Logins.MayOpen(catalog, login, db))
+                throw new SqlServerError(916, 1, 14, string.Format(
+                    "The server principal \"{0}\" is not able to access the database \"{1}\" under the current security context.", session.UserName, db.Name));
             results.Add(new DatabaseChange { OldName = session.Database, NewName = db.Name });
             session.Database = db.Name;
             return db;

@@ -56,12 +56,6 @@ namespace SqlServerStandIn
                 RingBufferMax(results);
             else if (text.Contains("from sys.sysfiles where name = 'mastlog'"))
                 MasterLog(catalog, session, text, results);
-            else if (Regex.IsMatch(text, @"^use (\[[^\]]+\]|[^\s;\[\]]+);?$"))
-                Use(catalog, session, Regex.Match(sql, @"^\s*use\s+(\[[^\]]+\]|[^\s;\[\]]+)", RegexOptions.IgnoreCase).Groups[1].Value, results);
-            else if (text == "select @@spid")
-                Scalar(results, session.Id);
-            else if (text == "select db_name()")
-                Scalar(results, session.Database);
             else
             {
                 var answer = CatalogQueries.TryAnswer(catalog, session, sql, parameters);
@@ -72,38 +66,12 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>USE db: the database must exist, be online and open to the login.</summary>
-        public static void Use(Catalog catalog, Session session, string name, List<Result> results)
-        {
-            if (name.StartsWith("[") && name.EndsWith("]"))
-                name = name.Substring(1, name.Length - 2).Replace("]]", "]");
-            var db = catalog.FindDatabase(name);
-            if (db == null)
-                throw new SqlServerError(911, 1, 16, string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", name));
-            if (!Catalog.Names.Equals(db.State, "ONLINE"))
-                throw new SqlServerError(942, 4, 14, string.Format("Database '{0}' cannot be opened because it is offline.", db.Name));
-            var login = catalog.FindPrincipal(session.UserName);
-            if (login == null || !Logins.MayOpen(catalog, login, db))
-                throw new SqlServerError(916, 1, 14, string.Format(
-                    "The server principal \"{0}\" is not able to access the database \"{1}\" under the current security context.", session.UserName, db.Name));
-            results.Add(new DatabaseChange { OldName = session.Database, NewName = db.Name });
-            session.Database = db.Name;
-        }
-
-        private static void Scalar(List<Result> results, object value)
-        {
-            var rs = new ResultSet();
-            rs.Columns.Add(value is int ? new Column("", ColumnType.Int) : new Column("", ColumnType.NVarChar, 128));
-            rs.Rows.Add(new[] { value });
-            results.Add(rs);
-        }
-
         // ---- Q01: the master log file (the event files go beside it) ----
 
         private static void MasterLog(Catalog catalog, Session session, string text, List<Result> results)
         {
             if (text.StartsWith("use master"))
-                Use(catalog, session, "master", results);
+                CatalogQueries.Use(catalog, session, "master", results);
             var rs = new ResultSet();
             rs.Columns.Add(new Column("filename", ColumnType.NChar, 260));
             if (catalog.MasterLogPath != null)
@@ -131,7 +99,7 @@ namespace SqlServerStandIn
         private static void CleanUp(Catalog catalog, Session session, string text, List<Result> results)
         {
             if (text.StartsWith("use master"))
-                Use(catalog, session, "master", results);
+                CatalogQueries.Use(catalog, session, "master", results);
             string name = SessionName(text);
             if (Events.IsRunning(name))
                 Events.Stop(name);
