@@ -1,6 +1,6 @@
 // Stand-in SQL Server: part of the stand-in for this project's tests and tries, not SQL Server.
 // Statements.cs answers the event-session statements (Q01-Q12 of the contract) from the catalog and
-// the recorded events, plus a bare USE; anything else goes to CatalogQueries. A statement is
+// the recorded events; anything else goes to CatalogQueries. A statement is
 // recognised by a distinctive fragment of its text, with whitespace collapsed and case ignored,
 // and its placeholders (session GUID, folder, ring-buffer id) are pulled out with regexes.
 using System;
