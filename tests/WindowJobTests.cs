@@ -336,21 +336,36 @@ namespace Tests
         private static Control StartUiThread()
         {
             Control ui = null;
+            Exception failure = null;
             var started = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                ui = new Control();
-                ui.CreateControl();
-                FieldInfo hidden = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-                if (hidden != null)
-                    hidden.SetValue(null, ui);
-                started.Set();
+                try
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    ui = new Control();
+                    ui.CreateControl();
+                    FieldInfo hidden = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+                    if (hidden != null)
+                        hidden.SetValue(null, ui);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    return;
+                }
+                finally
+                {
+                    started.Set();
+                }
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            started.Wait();
+            if (!started.Wait(Patience))
+                throw new TimeoutException("Windows Forms did not start.");
+            if (failure != null)
+                throw failure;
             return ui;
         }
 
