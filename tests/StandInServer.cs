@@ -16,6 +16,9 @@ namespace Tests
 
         public StandInServer()
         {
+            // Windows Forms starts before any process of the tests does: on Mono its start now and
+            // then fails or hangs when a child process ends meanwhile.
+            Window.Start();
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             _process = Process.Start(new ProcessStartInfo("mono",
                 string.Format("\"{0}\" 0 \"{1}\"", Path.Combine(folder, "SqlServerStandIn.exe"), Path.Combine(folder, "catalog.xml")))

@@ -323,6 +323,7 @@ namespace Tests
     internal sealed class Window : IDisposable
     {
         public static readonly TimeSpan Patience = TimeSpan.FromMinutes(2);
+        private static System.Windows.Forms.Timer Wakeup;
         private static readonly Control Ui = StartUiThread();
         public readonly MainForm Form;
         private readonly TextWriter _out = Console.Out;
@@ -335,6 +336,9 @@ namespace Tests
         /// </summary>
         private static Control StartUiThread()
         {
+            // Mono's X input-method support now and then crashes a process that opens and closes
+            // many windows; the tests type no text through it.
+            Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
             Control ui = null;
             Exception failure = null;
             var started = new ManualResetEventSlim();
@@ -345,6 +349,9 @@ namespace Tests
                     SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     ui = new Control();
                     ui.CreateControl();
+                    // Mono's message loop now and then misses the wake-up of a cross-thread Invoke
+                    // and sleeps on; a timer makes it look at its queue every tenth of a second.
+                    Wakeup = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
                     FieldInfo hidden = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
                     if (hidden != null)
                         hidden.SetValue(null, ui);
