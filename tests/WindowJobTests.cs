@@ -323,7 +323,6 @@ namespace Tests
     internal sealed class Window : IDisposable
     {
         public static readonly TimeSpan Patience = TimeSpan.FromMinutes(2);
-        private static System.Windows.Forms.Timer Wakeup;
         private static readonly Control Ui = StartUiThread();
         public readonly MainForm Form;
         private readonly TextWriter _out = Console.Out;
@@ -340,6 +339,7 @@ namespace Tests
             // many windows; the tests type no text through it.
             Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
             Control ui = null;
+            System.Windows.Forms.Timer wakeup = null;
             Exception failure = null;
             var started = new ManualResetEventSlim();
             var thread = new Thread(() =>
@@ -351,7 +351,7 @@ namespace Tests
                     ui.CreateControl();
                     // Mono's message loop now and then misses the wake-up of a cross-thread Invoke
                     // and sleeps on; a timer makes it look at its queue every tenth of a second.
-                    Wakeup = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+                    wakeup = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
                     FieldInfo hidden = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
                     if (hidden != null)
                         hidden.SetValue(null, ui);
@@ -366,6 +366,7 @@ namespace Tests
                     started.Set();
                 }
                 Application.Run();
+                GC.KeepAlive(wakeup);
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
