@@ -388,7 +388,7 @@ namespace Tests
             MainForm form = null;
             var created = new ManualResetEventSlim();
             // Shown opens the Connect dialog, modal, so the window is shown without waiting for it.
-            Ui.BeginInvoke((MethodInvoker)(() =>
+            Ui.BeginInvoke(AsUser(() =>
             {
                 try
                 {
@@ -418,6 +418,20 @@ namespace Tests
             Answer<ConnectionForm>(dialog => ((Button)Find(dialog, "btnCancel")).PerformClick()).Wait();
         }
 
+        /// <summary>
+        /// Mono runs an invoked delegate in the caller's context, so a click made from a test thread
+        /// would start the program's background workers without the window's synchronization
+        /// context; a user's click has it.
+        /// </summary>
+        private static MethodInvoker AsUser(MethodInvoker action)
+        {
+            return () =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                action();
+            };
+        }
+
         public static void Fill(ConnectionForm dialog, string server, string login, string password)
         {
             Find(dialog, "cbServers").Text = server;
@@ -428,7 +442,7 @@ namespace Tests
 
         public void Click(string menuItem)
         {
-            Form.BeginInvoke((MethodInvoker)(() => Item(menuItem).PerformClick()));
+            Form.BeginInvoke(AsUser(() => Item(menuItem).PerformClick()));
         }
 
         public T Get<T>(Func<T> read)
@@ -510,7 +524,7 @@ namespace Tests
                 T dialog = null;
                 WaitFor(() => (dialog = OpenForms().OfType<T>().FirstOrDefault(
                     form => form.Visible && form.IsHandleCreated && (match == null || match(form)))) != null);
-                dialog.Invoke((MethodInvoker)(() => answer(dialog)));
+                dialog.Invoke(AsUser(() => answer(dialog)));
             });
         }
 
@@ -529,7 +543,7 @@ namespace Tests
         {
             Console.SetOut(_out);
             AppConsole.ConsoleField = null;
-            Form.BeginInvoke((MethodInvoker)Form.Close);
+            Form.BeginInvoke(AsUser(Form.Close));
             WaitFor(() => Form.IsDisposed);
         }
     }
