@@ -67,7 +67,6 @@ namespace Tests
         public string WaitForExit()
         {
             _process.StandardInput.Close();
-            _process.WaitForExit(60000);
             _process.WaitForExit();
             return Output;
         }
