@@ -245,7 +245,7 @@ namespace SqlServerStandIn
                     w.DoneToken(done, more | TdsWriter.DoneCount, 0xC1, rs.Rows.Count);
                 }
                 else if (d != null)
-                    w.DoneToken(done, more | (d.RowCount.HasValue ? TdsWriter.DoneCount : 0), 0, d.RowCount ?? 0);
+                    w.DoneToken(done, more, 0, 0);
             }
             if (error != null)
                 w.Message(error.Number, error.State, error.Class, error.Message);

@@ -34,10 +34,9 @@ namespace SqlServerStandIn
         public string OldName, NewName;
     }
 
-    /// <summary>A statement that returns no rows but counts some (DONE with a count), or just DONE.</summary>
+    /// <summary>A statement that returns no rows: just DONE.</summary>
     public sealed class Done : Result
     {
-        public int? RowCount;
     }
 
     /// <summary>A SQL Server error, sent as an ERROR token; the batch ends at it.</summary>
