@@ -239,13 +239,18 @@ namespace BrasaFen
     where sp.principal_id = spr.grantee_principal_id and sp.type = 'G' and spr.type = 'COSQ' and spr.state = 'D'", LoginName), ServerConnection);
 
                     MyReader = Cmd.ExecuteReader();
-                    if (MyReader.HasRows)
-                    {
-                        GALVEFENReport.WriteFormat("CONNECT SQL permission has been Denied to at least one Windows Group the login {0} is a member of.", LoginName);
-                        GALVEFENReport.Write("The following Windows groups has been denied Connect SQL permission:");
-                    }
+                    bool fMemberDenied = false;
                     while (MyReader.Read())
                     {
+                        // Only the denied groups the login is a member of are named.
+                        if (LoginMemberships.Find("'" + MyReader.GetValue(0).ToString() + "'") == null)
+                            continue;
+                        if (!fMemberDenied)
+                        {
+                            GALVEFENReport.WriteFormat("CONNECT SQL permission has been Denied to at least one Windows Group the login {0} is a member of.", LoginName);
+                            GALVEFENReport.Write("The following Windows groups has been denied Connect SQL permission:");
+                            fMemberDenied = true;
+                        }
                         GALVEFENReport.Write(MyReader.GetValue(0).ToString());
                     }
                     MyReader.Close();
@@ -724,7 +729,7 @@ namespace BrasaFen
 
                 foreach (XPathNavigator APIErrorInfo in nodeIter)
                 {
-                    if (APIErrorInfo.GetAttribute("SPID", String.Empty).Equals(ErrorReader["session_id"].ToString()) || !AnalyseErrors.IsWinAPI(APIErrorInfo.GetAttribute("APIName", String.Empty)))
+                    if (APIErrorInfo.GetAttribute("SPID", String.Empty).Equals(ErrorReader["session_id"].ToString()) && AnalyseErrors.IsWinAPI(APIErrorInfo.GetAttribute("APIName", String.Empty)))
                     {
                         ErrorCode = APIErrorInfo.GetAttribute("ErrorCode", String.Empty);
                         GALVEFENReport.WriteFormat("More info: The following Windows API failed: {0}", APIErrorInfo.GetAttribute("APIName", String.Empty));

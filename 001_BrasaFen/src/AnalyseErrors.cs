@@ -442,8 +442,8 @@ namespace BrasaFen
             string UserNameProvided, string DatabaseName)
         {
             LinkedList<string> GroupsTokens = new LinkedList<string>();
-            // execute complicated sql statement
-            GetLoginTokenMembership(ServerConnection, GroupsTokens, string.Format(
+            // execute complicated sql statement; without the login's tokens no mapping can be judged
+            if (GetLoginTokenMembership(ServerConnection, GroupsTokens, string.Format(
                 @"declare @tmp_lgns table(account_name varchar(255), type varchar(255), privilege varchar(255), [mapped login name] varchar(255), [permission path] varchar(255))
     if(CHARINDEX('\',{0}) != 0) 
     begin
@@ -458,13 +458,13 @@ namespace BrasaFen
         Select srm.account_name as name, sp.sid as sid, sp.name as group_name from @tmp_lgns srm join sys.server_principals sp on srm.[permission path] = sp.name
         UNION
         Select sp.name as name, sp.sid as sid, sp.name as group_name from sys.server_principals sp) t
-    where t.name = {0} or t.name = 'public'", QuoteLiteral(UserNameProvided)), true);
+    where t.name = {0} or t.name = 'public'", QuoteLiteral(UserNameProvided)), true) != 0)
+                return;
 
             // if user don't belong to administrator group
             SqlDataReader UserMapReader = null;
             // GroupsTokens holds sids in the "0x..." text form made by convert(...,1), so the
-            // lookup is an exact string match against SysAdminSID. If the membership query fails,
-            // the list stays empty and the database check below still runs.
+            // lookup is an exact string match against SysAdminSID.
             if (GroupsTokens.Find(SysAdminSID) == null)
             {
                 // The batch switches to the target database to read its principals and CONNECT
@@ -543,9 +543,9 @@ namespace BrasaFen
             {
                 foreach(XPathNavigator nav in iter)
                 {
-                    // this is the our API function
-                    if (nav.GetAttribute("SPID", string.Empty).Equals(ErrorReader["session_id"].ToString()) ||
-                        !IsWinAPI(nav.GetAttribute("APIName", string.Empty)))
+                    // this is the our API function: a Windows API that failed in this session
+                    if (nav.GetAttribute("SPID", string.Empty).Equals(ErrorReader["session_id"].ToString()) &&
+                        IsWinAPI(nav.GetAttribute("APIName", string.Empty)))
                     {
                         // ImpersonateSecurityContext here would indicate a Windows API error, 
                         // but it are not related to the connection

@@ -342,7 +342,10 @@ namespace BrasaFen
                 // skipped.
                 try
                 {
-                    
+                    // A reader that a failed step left open would make the cleanup command fail.
+                    if (reader3 != null) reader3.Close();
+                    if (reader2 != null) reader2.Close();
+                    if (reader != null) reader.Close();
                     // Just checking the XE session once again to delete it if it still exists and connection is alive.
                     // It also may generate an error if connection has been lost. So that's why 'try' here.
                     SqlCommand sqlget = new SqlCommand(string.Format(@"use master;
@@ -377,8 +380,8 @@ namespace BrasaFen
                 // Define the path, where log files should be saved
                 SqlCommand sqlc = new SqlCommand(@"use master
     select filename from sys.sysfiles where name = 'mastlog'", ServerConnection);
-                // Unlike diagnosis mode, this reader is not closed if the query throws, so it may
-                // still be open when the cleanup command in the finally block runs.
+                // If a step throws while this reader is open, the finally block closes it before
+                // the cleanup command runs.
                 reader = sqlc.ExecuteReader();
                 string path;
                 if (reader.Read())
@@ -500,6 +503,7 @@ namespace BrasaFen
 
                 try
                 {
+                    if (reader != null) reader.Close();
                     // Just checking the XE session once again to delete it if it still exists and connection is alive.
                     // It also may generate an error if connection has been lost. So that's why 'try' here.
                     SqlCommand sqlget = new SqlCommand(string.Format(@"use master;

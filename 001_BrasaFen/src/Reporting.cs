@@ -58,9 +58,8 @@ namespace BrasaFen
                     Console.WriteLine("Do you want to save all the data and send it to Microsoft for investigation? (Y/N)");
                 }
 
-                // ReadLine returns null at end of input, and the Equals call below would then
-                // throw.
-                yesOrNo = System.Console.ReadLine();
+                // ReadLine returns null at end of input, which counts as N.
+                yesOrNo = System.Console.ReadLine() ?? "N";
 
                 if (yesOrNo.Equals("N", StringComparison.OrdinalIgnoreCase))
 				{
@@ -77,7 +76,8 @@ namespace BrasaFen
                     {
                         Console.WriteLine("{0} already exists.", name);
                         Console.WriteLine("Overwrite/ Append/ Cancel? (O/A/C)");
-                        string choice = Console.ReadLine();
+                        // End of input counts as Cancel.
+                        string choice = Console.ReadLine() ?? "C";
 
                         if (choice.Equals("O", StringComparison.OrdinalIgnoreCase))
                         {

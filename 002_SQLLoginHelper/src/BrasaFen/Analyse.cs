@@ -141,9 +141,10 @@ namespace SQLLoginHelper.BrasaFen
         {
             SqlDataReader serverReader = null;
             SqlCommand serverCommand = null;
+            LinkedList<string> loginTokenMembership = new LinkedList<string>();
             try
             {
-                Utils.Tuple<string> userAndStatus = CheckWhetherPermissionWasRevokedFromPrimaryPrincipal(errorReader, serverConnection, galvefenReport, ref serverCommand, ref serverReader);
+                Utils.Tuple<string> userAndStatus = CheckWhetherPermissionWasRevokedFromPrimaryPrincipal(errorReader, serverConnection, galvefenReport, ref serverCommand, ref serverReader, loginTokenMembership);
                 string userName = userAndStatus.Field1;
                 string status = userAndStatus.Field2;
                 if (status == "G")
@@ -154,14 +155,21 @@ namespace SQLLoginHelper.BrasaFen
     where sp.principal_id = spr.grantee_principal_id and sp.type = 'G' and spr.type = 'COSQ' and spr.state = 'D'", 
                         userName), serverConnection);
                     serverReader = serverCommand.ExecuteReader();
-                    if (serverReader.HasRows)
+                    bool memberDenied = false;
+                    while (serverReader.Read())
                     {
-                        galvefenReport.WriteFormat(BrasaFenResources.ConnectSqlPermissionHasBeenDeniedToAtLeastOneWindowsGroup, userName);
-                        galvefenReport.Write(BrasaFenResources.FollowingWindowsGroupsDeniedToConnect);
-                        while (serverReader.Read())
+                        // Only the denied groups the login is a member of are named.
+                        if (!loginTokenMembership.Contains(string.Format("{0}{1}{0}", AnalyseErrors.UserNameMarker, serverReader.GetValue(0))))
                         {
-                            galvefenReport.Write(serverReader.GetValue(0).ToString());
+                            continue;
                         }
+                        if (!memberDenied)
+                        {
+                            galvefenReport.WriteFormat(BrasaFenResources.ConnectSqlPermissionHasBeenDeniedToAtLeastOneWindowsGroup, userName);
+                            galvefenReport.Write(BrasaFenResources.FollowingWindowsGroupsDeniedToConnect);
+                            memberDenied = true;
+                        }
+                        galvefenReport.Write(serverReader.GetValue(0).ToString());
                     }
                     CloseReader(serverReader);
                 }
@@ -187,7 +195,7 @@ namespace SQLLoginHelper.BrasaFen
             SqlDataReader serverReader = null;
             try
             {
-                Utils.Tuple<string> userAndStatus = CheckWhetherPermissionWasRevokedFromPrimaryPrincipal(errorReader, serverConnection, galvefenReport, ref serverCommand, ref serverReader);
+                Utils.Tuple<string> userAndStatus = CheckWhetherPermissionWasRevokedFromPrimaryPrincipal(errorReader, serverConnection, galvefenReport, ref serverCommand, ref serverReader, new LinkedList<string>());
                 string userName = userAndStatus.Field1;
                 galvefenReport.WriteFormat(BrasaFenResources.PermissionToConnectToSpecifiedEndpoint, userName);
                 AnalyseErrors.CheckApiFailures(errorReader, galvefenReport, true);
@@ -203,11 +211,11 @@ namespace SQLLoginHelper.BrasaFen
         }
 
         private static Utils.Tuple<string> CheckWhetherPermissionWasRevokedFromPrimaryPrincipal(DataRow errorReader, SqlConnection serverConnection, ReportDetails galvefenReport, 
-            ref SqlCommand serverCommand, ref SqlDataReader serverReader)
+            ref SqlCommand serverCommand, ref SqlDataReader serverReader, LinkedList<string> loginTokenMembership)
         {
             string userName;
             string status;
-            LoginFailedCheck(errorReader, serverConnection, galvefenReport, ref serverReader, ref serverCommand, out userName, out status);
+            LoginFailedCheck(errorReader, serverConnection, galvefenReport, ref serverReader, ref serverCommand, out userName, out status, loginTokenMembership);
             if (status == "G")
             {
                 serverCommand = new SqlCommand(string.Format(
@@ -226,11 +234,10 @@ namespace SQLLoginHelper.BrasaFen
         }
 
         private static void LoginFailedCheck(DataRow errorReader, SqlConnection serverConnection, ReportDetails galvefenReport, 
-            ref SqlDataReader serverReader, ref SqlCommand serverCommand, out string userNameProvided, out string status)
+            ref SqlDataReader serverReader, ref SqlCommand serverCommand, out string userNameProvided, out string status, LinkedList<string> loginTokenMembership)
         {
             WriteErrorAndTime(errorReader, galvefenReport);
             userNameProvided = AnalyseErrors.GetUserName(errorReader);
-            LinkedList<string> loginTokenMembership = new LinkedList<string>();
             AnalyseErrors.GetLoginTokenMembership(serverConnection, loginTokenMembership, string.Format(
 @"declare @tmp_lgns table(account_name varchar(255), type varchar(255), privilege varchar(255), [mapped login name] varchar(255), [permission path] varchar(255))
     if(CHARINDEX('\',{0}) != 0) 
@@ -423,9 +430,11 @@ namespace SQLLoginHelper.BrasaFen
 
         private static string EnterDatabaseName()
         {
-            EnterDBNameForm getDBName = new EnterDBNameForm();
-            getDBName.ShowDialog();
-            return getDBName.DBName;
+            using (EnterDBNameForm getDBName = new EnterDBNameForm())
+            {
+                getDBName.ShowDialog();
+                return getDBName.DBName;
+            }
         }
         
         public static void LoginFailedLoginSessionDbUseDbImplicit(DataRow errorReader,SqlConnection serverConnection, ReportDetails galvefenReport)
@@ -547,7 +556,7 @@ namespace SQLLoginHelper.BrasaFen
                 foreach (XPathNavigator node in winApiCalls)
                 {
                     if (node.GetAttribute("SPID", string.Empty).Equals(errorReader["session_id"].ToString())
-                        ||!AnalyseErrors.IsWinApi(node.GetAttribute("APIName",string.Empty)))
+                        && AnalyseErrors.IsWinApi(node.GetAttribute("APIName",string.Empty)))
                     {
                         string errorCode = node.GetAttribute("ErrorCode", string.Empty);
                         galvefenReport.WriteFormat(BrasaFenResources.MoreInfoTheFollowingWinAPIFailed, node.GetAttribute("APIName", string.Empty));

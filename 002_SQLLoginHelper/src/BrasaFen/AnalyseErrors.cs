@@ -311,9 +311,9 @@ namespace SQLLoginHelper.BrasaFen
             {
                 return BrasaFenResources.UnknownError;
             }
-            // A call that produced no text still yields a readable message.
-            if (buffer.Length == 0)
-                buffer.Append(BrasaFenResources.UnknownError);
+            // A call that failed or produced no text still yields a readable message.
+            if (buffer == null || buffer.Length == 0)
+                return BrasaFenResources.UnknownError;
             return buffer.ToString();
         }
 
@@ -564,9 +564,11 @@ namespace SQLLoginHelper.BrasaFen
         UNION
         Select sp.name as name, sp.sid as sid, sp.name as group_name from sys.server_principals sp) t
     where t.name = {0} or t.name = 'public'", GetSqlStringLiteral(userNameProvided));
-            // The return value is ignored. After a failure the list may be empty or partial, so
-            // the sysadmin shortcut is not taken and the database check still runs.
-            GetLoginTokenMembership(serverConnection, loginTokens, getTokenCommandStr, true);
+            // After a failure the list may be empty or partial, so no mapping can be judged.
+            if (GetLoginTokenMembership(serverConnection, loginTokens, getTokenCommandStr, true) != 0)
+            {
+                return;
+            }
 
             SqlDataReader dbReadRecord = null;
             // Exact, case-sensitive comparison with the text form of the sysadmin role SID.
@@ -644,7 +646,7 @@ namespace SQLLoginHelper.BrasaFen
 
         /// <summary>
         /// Reports failed API calls listed in RB_Error. A row is reported when its SPID equals
-        /// session_id, or its API is not in WinApis. If the XML is unreadable, nothing is written.
+        /// session_id and its API is in WinApis. If the XML is unreadable, nothing is written.
         /// </summary>
         public static void CheckApiFailures(DataRow errorReader, ReportDetails galvefenReport, bool fSqlAuth)
         {
@@ -654,7 +656,7 @@ namespace SQLLoginHelper.BrasaFen
                 foreach (XPathNavigator apiError in xmlApiErrors)
                 {
                     if ((apiError.GetAttribute("SPID", string.Empty).Equals(errorReader["session_id"].ToString()))
-                        || !IsWinApi(apiError.GetAttribute("APIName", string.Empty)))
+                        && IsWinApi(apiError.GetAttribute("APIName", string.Empty)))
                     {
                         // workaround. Impersonation is done by SQL Server API
                         if (!(fSqlAuth && apiError.GetAttribute("APIName", string.Empty).Equals("ImpersonateSecurityContext",

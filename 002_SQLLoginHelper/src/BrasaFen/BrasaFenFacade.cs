@@ -120,7 +120,9 @@ namespace SQLLoginHelper.BrasaFen
             finally
             {
                 // Runs on success and on failure, so the server-side session never outlives the
-                // run.
+                // run. A reader left open by a failed step would make the cleanup fail.
+                if (resultsTable != null)
+                    resultsTable.Close();
                 Cleanup(xFileName, serverConnection);
             }
 

@@ -76,12 +76,13 @@ namespace SQLLoginHelper.BrasaFen
 		private static void SaveReportToStream(Stream stream, ReportDetails report)
 		{
 			Verification.CheckArgumentForNull(stream, "stream");
-			Verification.CheckArgumentForNull(report, "report");
 
 			// Disposing the writer also closes the passed stream, which is how the FileStream from
-			// Save(string) gets closed; the caller's stream can't be reused afterwards.
+			// Save(string) gets closed, even when report is null; the caller's stream can't be
+			// reused afterwards.
 			using (var writer = new StreamWriter(stream))
 			{
+				Verification.CheckArgumentForNull(report, "report");
 				writer.WriteLine(report.GetContent());
 			}
 		}

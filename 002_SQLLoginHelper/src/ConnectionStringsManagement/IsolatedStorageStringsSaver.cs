@@ -23,7 +23,8 @@ namespace SQLLoginHelper.ConnectionStringsManagement
         {
             IDictionary<string, string> connections = Load();
             connections[dataSource] = connectionString;
-            using (var sw = GetConnectionsFile())
+            using (var store = GetIsolatedStorageFile())
+            using (var sw = GetConnectionsFile(store))
             using (var writer = new BinaryWriter(sw))
             {
                 // File format: an entry count, then for each entry the key, a has-value flag and
@@ -48,7 +49,8 @@ namespace SQLLoginHelper.ConnectionStringsManagement
 
             try
             {
-                using (IsolatedStorageFileStream sw = GetConnectionsFile())
+                using (var store = GetIsolatedStorageFile())
+                using (IsolatedStorageFileStream sw = GetConnectionsFile(store))
                 using (var reader = new BinaryReader(sw))
                 {
                     int count = reader.ReadInt32();
@@ -82,9 +84,12 @@ namespace SQLLoginHelper.ConnectionStringsManagement
             return connections ?? new Dictionary<string, string>();
         }
 
-        private static IsolatedStorageFileStream GetConnectionsFile()
+        /// <summary>
+        /// The stream does not own the store; the caller disposes both.
+        /// </summary>
+        private static IsolatedStorageFileStream GetConnectionsFile(IsolatedStorageFile store)
         {
-            return new IsolatedStorageFileStream(ConnectionsFile, FileMode.OpenOrCreate, GetIsolatedStorageFile());
+            return new IsolatedStorageFileStream(ConnectionsFile, FileMode.OpenOrCreate, store);
         }
 
         private static IsolatedStorageFile GetIsolatedStorageFile()

@@ -37,20 +37,20 @@ namespace SQLLoginHelper.Controls
         /// </summary>
         public void Write(string text)
         {
+            // The colour is taken when the text is written, not when the UI thread appends it.
+            Color color = _foregroundColor;
             UIHelper.InvokeSafely(rtbConsole, () =>
                                                   {
-                                                      // Starts one character before the old end so the
-                                                      // colour range includes the boundary; clamped to 0
-                                                      // for an empty box, e.g. an old length of 0 gives
-                                                      // -1, then 0.
-                                                      int prevLength = rtbConsole.Text.Length - 1;
+                                                      // The colour range starts at the old end, where
+                                                      // the new text begins.
+                                                      int prevLength = rtbConsole.Text.Length;
                                                       prevLength = prevLength < 0 ? 0 : prevLength;
                                                       rtbConsole.AppendText(text);
                                                       rtbConsole.Select(prevLength, text.Length);
-                                                      rtbConsole.SelectionColor = _foregroundColor;
+                                                      rtbConsole.SelectionColor = color;
                                                       // Collapses the selection to the end so the next
                                                       // append is not coloured as part of this selection.
-                                                      rtbConsole.Select(rtbConsole.Text.Length - 1, 0);
+                                                      rtbConsole.Select(rtbConsole.Text.Length, 0);
                                                   });
         }
 

@@ -366,12 +366,13 @@ namespace SQLLoginHelper.Forms
         {
             _connectOperationFreezer.Freeze();
             ucLoadingProgress.Start();
-            bwConnectToDB.RunWorkerAsync();
+            // The form's fields are read here, on the UI thread, and handed to the worker.
+            bwConnectToDB.RunWorkerAsync(CreateConnectionString());
         }
 
         /// <summary>
-        /// Called from the connect worker thread, so the combo box is read through InvokeSafely.
-        /// Returns an empty string when nothing was read.
+        /// The combo box is read through InvokeSafely, so any thread may call this. Returns an
+        /// empty string when nothing was read.
         /// </summary>
         private string GetSelectedServer()
         {
@@ -439,6 +440,9 @@ namespace SQLLoginHelper.Forms
             {
                 SqlConnectionStringBuilder connectionString = new SqlConnectionStringBuilder();
                 connectionString.DataSource = row["ServerName"].ToString();
+                // A named instance is reached as server\instance.
+                if (!string.IsNullOrEmpty(row["InstanceName"].ToString()))
+                    connectionString.DataSource += "\\" + row["InstanceName"];
 
                 string cs = connectionString.ConnectionString;
                 if (previousConnectionStrings.Contains(connectionString.DataSource))
@@ -454,7 +458,7 @@ namespace SQLLoginHelper.Forms
         {
             AppConsole.WriteLine(Resources.Connecting);
 
-            string connectionString = CreateConnectionString();
+            string connectionString = (string)e.Argument;
             SqlConnection connection = new SqlConnection(connectionString);
             // The connection is stored before opening; if opening throws, the worker reports the
             // exception in e.Error instead.

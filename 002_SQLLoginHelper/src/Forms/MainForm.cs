@@ -259,7 +259,11 @@ namespace SQLLoginHelper.Forms
         }
 
         private void SetConnectionStatusImage(Bitmap bmp) {
+            Image previous = lblStatusImage.Image;
             lblStatusImage.Image = bmp;
+            if(previous != null) {
+                previous.Dispose();
+            }
         }
 
         private void CloseXEventSession() {
@@ -293,10 +297,18 @@ namespace SQLLoginHelper.Forms
         }
 
         private void PrepareXEventSession() {
+            // Connect, close and reconnect stay frozen until the preparation completes, so it is
+            // never started twice at once.
+            DisableCommandsWhichDependOnFetchAuthInfo();
             bwPrepareXEventSession.RunWorkerAsync();
         }
 
         private void OnConnectionStateChange(object sender, StateChangeEventArgs e) {
+            // A connection that breaks during a run raises this on the worker thread.
+            if(InvokeRequired) {
+                Invoke(new StateChangeEventHandler(OnConnectionStateChange), sender, e);
+                return;
+            }
             var queriedConnectionState = e.CurrentState;
             if (queriedConnectionState == ConnectionState.Open) {
                 SetConnectionStatusOnLine();
@@ -503,8 +515,9 @@ namespace SQLLoginHelper.Forms
 
 
         private void aboutProgramToolStripMenuItem_Click(object sender, EventArgs e) {
-            var dialog = new AboutProgramBox();
-            dialog.ShowDialog();
+            using(var dialog = new AboutProgramBox()) {
+                dialog.ShowDialog();
+            }
         }
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e) {

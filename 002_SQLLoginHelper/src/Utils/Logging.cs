@@ -125,7 +125,7 @@ namespace SQLLoginHelper.Utils
         private static void NotifyUserAboutError(string message)
         {
             // Last resort. If even the console fails, a dialog is tried, and the process exits
-            // with code 0 whatever happens.
+            // with code 1 whatever happens.
             try
             {
                 AppConsole.WriteError(message);
@@ -144,7 +144,7 @@ namespace SQLLoginHelper.Utils
                 }
                 finally
                 {
-                    Environment.Exit(0);
+                    Environment.Exit(1);
                 }
             }
         }

@@ -114,6 +114,10 @@ namespace SSAT.BrasaFen {
                 NotifyAboutUnexpectedErrorsAndTryAgain();
             }
             finally {
+                // A reader left open by a failed step would make the cleanup fail.
+                if (dr != null) {
+                    dr.Close();
+                }
                 Cleanup(xFileName, ServerConnection);
             }
 

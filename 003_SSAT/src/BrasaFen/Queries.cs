@@ -241,10 +241,10 @@ namespace SSAT.BrasaFen
         public const string DbsMirror = @"select db_name(database_id) from sys.database_mirroring where mirroring_role = 2";
 
         /// <summary>
-        /// {0} is a database name without brackets. The query switches back to master at the end so
-        /// later queries on the same connection run there.
+        /// {0} is a database name without brackets, with any ']' doubled; the query delimits it. The
+        /// query switches back to master at the end so later queries on the same connection run there.
         /// </summary>
-        public const string Users = @"use {0}
+        public const string Users = @"use [{0}]
     select convert(nvarchar(255),dp.sid,1), dp.name, dp.principal_id, user_name(dperms.grantor_principal_id), dperms.state from sys.database_principals dp left join 
     (select * from sys.database_permissions dperms1 where dperms1.type = 'CO') dperms on dp.principal_id = dperms.grantee_principal_id
     use master";
@@ -252,9 +252,10 @@ namespace SSAT.BrasaFen
         //database level troubleshooting
         public const string SelectSOUNDEXofDatabases= "Select name from sys.databases where SOUNDEX(name)= SOUNDEX({0})";
         /// <summary>
-        /// Principal id 2 is guest; the query finds a granted CONNECT for guest in database {0}.
+        /// Principal id 2 is guest; the query finds a granted CONNECT for guest in database {0},
+        /// given as for Users.
         /// </summary>
-        public const string GuestCoPerm = @"use {0};
+        public const string GuestCoPerm = @"use [{0}];
     select * from sys.database_permissions
     where type = 'CO' and grantee_principal_id = 2 and state = 'G';
     use master";

@@ -113,18 +113,18 @@ namespace SSAT.BrasaFen
         }
 
         /// <summary>
-        /// Both arguments are checked before the writer is created, so a null report fails without
-        /// touching the stream.
+        /// The report is checked inside the writer's using, so a null report still closes the
+        /// stream.
         /// </summary>
         private static void SaveReportToStream(Stream stream, ReportDetails report)
         {
             Verification.CheckArgumentForNull(stream, "stream");
-            Verification.CheckArgumentForNull(report, "report");
 
             // Disposing the writer also closes the caller's stream, so a stream cannot be reused
             // after a save.
             using (var writer = new StreamWriter(stream))
             {
+                Verification.CheckArgumentForNull(report, "report");
                 writer.WriteLine(report.GetContent());
             }
         }

@@ -32,7 +32,8 @@ namespace SSAT.ConnectionStringsManagement
 
             // OpenOrCreate does not truncate, so a rewrite shorter than the old content leaves
             // trailing bytes after the last pair; Load stops at count and ignores them.
-            using (var stream = GetConnectionsFile())
+            using (var store = GetIsolatedStorageFile())
+            using (var stream = GetConnectionsFile(store))
             using (var writer = new BinaryWriter(stream))
             {
                 // File layout is an Int32 count followed by key/value string pairs in
@@ -58,7 +59,8 @@ namespace SSAT.ConnectionStringsManagement
             try
             {
 
-                using (var stream = GetConnectionsFile())
+                using (var store = GetIsolatedStorageFile())
+                using (var stream = GetConnectionsFile(store))
                 using (var reader = new BinaryReader(stream))
                 {
                     // An empty, new file makes this read fail, which goes to the catch block and
@@ -95,9 +97,12 @@ namespace SSAT.ConnectionStringsManagement
             return result ?? new Dictionary<string, string>();
         }
 
-        private static IsolatedStorageFileStream GetConnectionsFile()
+        /// <summary>
+        /// The stream does not own the store; the caller disposes both.
+        /// </summary>
+        private static IsolatedStorageFileStream GetConnectionsFile(IsolatedStorageFile store)
         {
-            return new IsolatedStorageFileStream(ConnectionsFile, FileMode.OpenOrCreate, GetIsolatedStorageFile());
+            return new IsolatedStorageFileStream(ConnectionsFile, FileMode.OpenOrCreate, store);
         }
 
         private static IsolatedStorageFile GetIsolatedStorageFile()

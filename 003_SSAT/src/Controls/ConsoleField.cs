@@ -64,11 +64,12 @@ namespace SSAT.Controls
         public void Write(string text)
         {
             // text must not be null, because its Length is read. The colour comes from
-            // _foregroundColor as it is when the delegate runs.
+            // _foregroundColor as it is when Write is called.
+            Color color = _foregroundColor;
             UIHelper.InvokeSafely(rtbConsole, delegate
             {
-                // On an empty box Length - 1 is -1, so it is clamped to 0.
-                int selStart = rtbConsole.Text.Length - 1;
+                // The colour range starts at the old end, where the new text begins.
+                int selStart = rtbConsole.Text.Length;
                 selStart = selStart < 0 ? 0 : selStart;
 
                 rtbConsole.AppendText(text);
@@ -76,9 +77,9 @@ namespace SSAT.Controls
 
                 // The colour is applied after appending, by selecting a range and setting
                 // SelectionColor.
-                rtbConsole.SelectionColor = _foregroundColor;
+                rtbConsole.SelectionColor = color;
 
-                rtbConsole.Select(rtbConsole.Text.Length - 1, 0);
+                rtbConsole.Select(rtbConsole.Text.Length, 0);
             });
         }
 

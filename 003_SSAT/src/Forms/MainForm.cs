@@ -187,7 +187,12 @@ namespace SSAT.Forms
 
         private void SetConnectionStatusImage(Bitmap bmp)
         {
+            Image previous = lblStatusImage.Image;
             lblStatusImage.Image = bmp;
+            if (previous != null)
+            {
+                previous.Dispose();
+            }
         }
 
         private void CloseXEventSession()
@@ -235,11 +240,20 @@ namespace SSAT.Forms
 
         private void PrepareXEventSession()
         {
+            // Connect, close and reconnect stay frozen until the preparation completes, so it is
+            // never started twice at once.
+            DisableCommandsWhichDependOnFetchAuthInfo();
             bwPrepareXEventSession.RunWorkerAsync();
         }
 
         private void OnConnectionStateChange(object sender, StateChangeEventArgs e)
         {
+            // A connection that breaks during a run raises this on the worker thread.
+            if (InvokeRequired)
+            {
+                Invoke(new StateChangeEventHandler(OnConnectionStateChange), sender, e);
+                return;
+            }
             ConnectionState state = e.CurrentState;
             if (state == ConnectionState.Open)
             {
@@ -449,8 +463,10 @@ namespace SSAT.Forms
 
         private void aboutProgramToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            AboutProgramBox box = new AboutProgramBox();
-            box.ShowDialog();
+            using (AboutProgramBox box = new AboutProgramBox())
+            {
+                box.ShowDialog();
+            }
         }
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)

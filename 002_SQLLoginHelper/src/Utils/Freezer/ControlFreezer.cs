@@ -13,7 +13,7 @@ namespace SQLLoginHelper.Utils.Freezer
         #region Fields
 
         /// <summary>
-        /// Created lazily by the first AddControl and set back to null by Clear.
+        /// Created lazily by the first AddControl, Freeze or Unfreeze and set back to null by Clear.
         /// </summary>
         private List<FreezedItem> _freezedControls;
 
@@ -84,8 +84,8 @@ namespace SQLLoginHelper.Utils.Freezer
         public void Freeze()
         {
             // Each item is disabled in its own try, so one failing control is logged and the rest
-            // are still locked. With no control added yet, or after Clear, the list is null and
-            // this loop throws.
+            // are still locked.
+            CheckWhetherFreezedControlsListIsNull();
             foreach (FreezedItem freezedControl in _freezedControls)
             {
                 try
@@ -108,6 +108,7 @@ namespace SQLLoginHelper.Utils.Freezer
         {
             // Same rule as Freeze: a failing item is logged and skipped so the others still come
             // back enabled.
+            CheckWhetherFreezedControlsListIsNull();
             foreach (FreezedItem freezedControl in _freezedControls)
             {
                 try
@@ -126,12 +127,12 @@ namespace SQLLoginHelper.Utils.Freezer
         }
 
         /// <summary>
-        /// After this the list is null; a new AddControl recreates it, but Freeze or Unfreeze
-        /// before that throws.
+        /// After this the list is null; the next AddControl, Freeze or Unfreeze recreates it.
         /// </summary>
         public void Clear()
         {
-            _freezedControls.Clear();
+            if (_freezedControls != null)
+                _freezedControls.Clear();
             _freezedControls = null;
         }
 
