@@ -157,6 +157,29 @@ namespace Tests
         }
 
         [Fact]
+        public async Task RefreshReportsThatDiscoveryFailedAndKeepsTheRememberedServers()
+        {
+            using (var window = new Window())
+            {
+                window.Connect(Server, "sa", "StandIn#1");
+                window.Click("connectToolStripMenuItem");
+                await Window.Answer<ConnectionForm>(dialog => ((Button)Window.Find(dialog, "btnUpdateServers")).PerformClick());
+
+                // Mono's server discovery is not implemented, so every Refresh fails here.
+                window.WaitFor(() => window.ConsoleText.Contains(Resources.InformationAboutServersRefreshed));
+                string error = window.ConsoleText;
+                string[] listed = null;
+                await Window.Answer<ConnectionForm>(dialog =>
+                {
+                    listed = ((ComboBox)Window.Find(dialog, "cbServers")).Items.Cast<object>().Select(item => item.ToString()).ToArray();
+                    ((Button)Window.Find(dialog, "btnCancel")).PerformClick();
+                });
+                Assert.Contains(new NotImplementedException().Message, error);
+                Assert.Equal(new[] { Server }, listed);
+            }
+        }
+
+        [Fact]
         public async Task AWrongPasswordShowsTheErrorAndKeepsTheCurrentConnection()
         {
             using (var window = new Window())
@@ -184,15 +207,51 @@ namespace Tests
             {
                 window.Connect(Server, "sa", "StandIn#1");
                 SqlConnection connection = window.Form.CurrentConnection;
+                var preparation = (System.ComponentModel.BackgroundWorker)Window.Field(window.Form, "bwPrepareXEventSession");
 
+                // Reconnect again while the session is being prepared: the second reconnect opens
+                // the connection too, and the preparation is not started twice.
                 window.Click("reconnectToolStripMenuItem");
-                window.WaitFor(() => Window.Count(window.ConsoleText, BrasaFenResources.XEventSessionReady) == 2);
+                window.Click("reconnectToolStripMenuItem");
+                window.WaitFor(() => Window.Count(window.ConsoleText, string.Format(Resources.Reconnecting, Server)) == 2 && !window.Get(() => preparation.IsBusy));
+                Assert.Equal(ConnectionState.Open, connection.State);
+
+                int ready = Window.Count(window.ConsoleText, BrasaFenResources.XEventSessionReady);
+                window.Click("reconnectToolStripMenuItem");
+                window.WaitFor(() => Window.Count(window.ConsoleText, BrasaFenResources.XEventSessionReady) == ready + 1);
 
                 Assert.Contains(string.Format(Resources.Reconnecting, Server), window.ConsoleText);
                 Assert.Contains(BrasaFenResources.XEventSessionClosed, window.ConsoleText);
                 Assert.Same(connection, window.Form.CurrentConnection);
                 Assert.Equal(ConnectionState.Open, connection.State);
                 Assert.Equal(Window.SessionState(Resources.XEventSessionReady), window.Status("lblXEventStatus"));
+            }
+        }
+
+        [Fact]
+        public void AConnectionLostDuringARunIsShownAsClosed()
+        {
+            using (var server = new StandInServer())
+            using (var window = new Window())
+            {
+                window.Connect("127.0.0.1," + server.Port, "sa", "StandIn#1");
+                window.Click("troubleshooterToolStripMenuItem");
+                window.WaitFor(() => window.ConsoleText.Contains(BrasaFenResources.RetrievingData));
+
+                // While the connection breaks, a control changed from another thread fails, as under
+                // a debugger (for this while only: Mono's own message loop does not keep to it).
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    server.Dispose();
+                    window.WaitFor(() => window.Status("lblState") == Window.ConnectionState(Resources.ConnectionStateClose));
+                }
+                finally
+                {
+                    Control.CheckForIllegalCrossThreadCalls = false;
+                }
+                // The run ends (the window refuses to close before that).
+                window.WaitFor(() => !window.Get(() => ((System.ComponentModel.BackgroundWorker)Window.Field(window.Form, "bwFetchAuthInfo")).IsBusy));
             }
         }
 

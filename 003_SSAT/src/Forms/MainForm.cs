@@ -240,10 +240,14 @@ namespace SSAT.Forms
 
         private void PrepareXEventSession()
         {
-            // Connect, close and reconnect stay frozen until the preparation completes, so it is
-            // never started twice at once.
+            // Connect, close and reconnect stay frozen until the preparation completes (a reconnect
+            // that opens the connection unfreezes the last two). One preparation at a time:
+            // RunWorkerAsync on a busy worker throws.
             DisableCommandsWhichDependOnFetchAuthInfo();
-            bwPrepareXEventSession.RunWorkerAsync();
+            if (!bwPrepareXEventSession.IsBusy)
+            {
+                bwPrepareXEventSession.RunWorkerAsync();
+            }
         }
 
         private void OnConnectionStateChange(object sender, StateChangeEventArgs e)
