@@ -159,7 +159,7 @@ namespace SQLLoginHelper.BrasaFen
                     while (serverReader.Read())
                     {
                         // Only the denied groups the login is a member of are named.
-                        if (!loginTokenMembership.Contains(string.Format("{0}{1}{0}", AnalyseErrors.UserNameMarker, serverReader.GetValue(0))))
+                        if (!loginTokenMembership.Contains(AnalyseErrors.GetUserNameSurroundedByUserNameMarkers(serverReader.GetValue(0).ToString())))
                         {
                             continue;
                         }

@@ -320,7 +320,7 @@ namespace SQLLoginHelper.BrasaFen
         /// <summary>
         /// Adds no escaping: "sa" becomes "'sa'".
         /// </summary>
-        private static string GetUserNameSurroundedByUserNameMarkers(string text)
+        internal static string GetUserNameSurroundedByUserNameMarkers(string text)
         {
             return string.Format("{0}{1}{0}", UserNameMarker, text);
         }

@@ -44,7 +44,6 @@ namespace SQLLoginHelper.Controls
                                                       // The colour range starts at the old end, where
                                                       // the new text begins.
                                                       int prevLength = rtbConsole.Text.Length;
-                                                      prevLength = prevLength < 0 ? 0 : prevLength;
                                                       rtbConsole.AppendText(text);
                                                       rtbConsole.Select(prevLength, text.Length);
                                                       rtbConsole.SelectionColor = color;

@@ -70,7 +70,6 @@ namespace SSAT.Controls
             {
                 // The colour range starts at the old end, where the new text begins.
                 int selStart = rtbConsole.Text.Length;
-                selStart = selStart < 0 ? 0 : selStart;
 
                 rtbConsole.AppendText(text);
                 rtbConsole.Select(selStart, text.Length);
