@@ -1,5 +1,5 @@
 // Stand-in SQL Server: part of this project's stand-in for SQL Server, used by its tests and tries.
-// CatalogQueries answers the diagnosis's catalog statements (Q13-Q24 of standin-contract.md) from the
+// CatalogQueries answers the diagnosis's catalog statements from the
 // catalog: logins, SOUNDEX look-ups, login tokens, server and database CONNECT permissions and
 // database status. Statements are recognised by their distinctive fragments (whitespace collapsed,
 // case ignored); their literal and identifier arguments are read with regular expressions.
@@ -54,7 +54,7 @@ namespace SqlServerStandIn
             return null;
         }
 
-        // Q13: the SQL logins.
+        // The SQL logins.
         static List<Result> SqlLogins(Catalog catalog)
         {
             var set = NewResultSet(new Column("name", ColumnType.NVarChar, SysName));
@@ -63,7 +63,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q14: the SQL logins that sound like the literal.
+        // The SQL logins that sound like the literal.
         static List<Result> SoundexLogins(Catalog catalog, string sql)
         {
             string argument = Argument(sql, @"soundex\(\s*name\s*\)\s*=\s*soundex\((.*)\)\s+and\s+type\s*=\s*'S'\s*;?\s*$");
@@ -74,7 +74,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q15: the default database of a login; no row when there is no such principal.
+        // The default database of a login; no row when there is no such principal.
         static List<Result> DefaultDatabase(Catalog catalog, string sql)
         {
             string name = ParseLiteral(Argument(sql, @"\bwhere\s+name\s*=\s*(.*?)\s*;?\s*$"));
@@ -84,7 +84,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q16/Q17: the login's token. The batch unions (member, role) for each role membership,
+        // The login's token. The batch unions (member, role) for each role membership,
         // (account, group) for each xp_logininfo permission path that is a server principal, and
         // (principal, principal) for every principal; then keeps the rows of the login and public.
         static List<Result> LoginToken(Catalog catalog, string sql, bool sids)
@@ -148,7 +148,7 @@ namespace SqlServerStandIn
                 "Could not obtain information about Windows NT group/user '" + account + "', error code 0x534.");
         }
 
-        // Q18: a principal's CONNECT (endpoint) and CONNECT SQL permissions.
+        // A principal's CONNECT (endpoint) and CONNECT SQL permissions.
         static List<Result> ConnectPermissions(Catalog catalog, string sql)
         {
             string name = ParseLiteral(Argument(sql, @"\bwhere\s+spr\.name\s*=\s*(.*)\s+and\s+sperms\.type\s+in\s*\("));
@@ -177,7 +177,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q19: use master, then the login when it holds no CONNECT SQL row at all.
+        // Use master, then the login when it holds no CONNECT SQL row at all.
         static List<Result> ConnectSqlAbsent(Catalog catalog, Session session, string sql)
         {
             string name = ParseLiteral(Argument(sql, @"\bwhere\s+sp\.name\s*=\s*(.*)\s+and\s+sp\.principal_id\s+not\s+in\b"));
@@ -191,7 +191,7 @@ namespace SqlServerStandIn
             return results;
         }
 
-        // Q20: use master, then every Windows group denied CONNECT SQL.
+        // Use master, then every Windows group denied CONNECT SQL.
         static List<Result> DeniedWindowsGroups(Catalog catalog, Session session, string sql)
         {
             var results = new List<Result>();
@@ -205,7 +205,7 @@ namespace SqlServerStandIn
             return results;
         }
 
-        // Q21: one database's status and mirroring row, by the sp_executesql parameter.
+        // One database's status and mirroring row, by the sp_executesql parameter.
         static List<Result> DatabaseStatus(Catalog catalog, string sql, IDictionary<string, object> parameters)
         {
             string name = ParameterValue(parameters, Argument(sql, @"\bwhere\s+name\s*=\s*@(\w+)\s*;?\s*$"));
@@ -227,7 +227,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q22: every database.
+        // Every database.
         static List<Result> AllDatabases(Catalog catalog)
         {
             var set = NewResultSet(new Column("name", ColumnType.NVarChar, SysName));
@@ -236,7 +236,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q23: the databases that sound like the sp_executesql parameter.
+        // The databases that sound like the sp_executesql parameter.
         static List<Result> SoundexDatabases(Catalog catalog, string sql, IDictionary<string, object> parameters)
         {
             string name = ParameterValue(parameters, Argument(sql, @"soundex\(\s*@(\w+)\s*\)"));
@@ -250,7 +250,7 @@ namespace SqlServerStandIn
             return Results(set);
         }
 
-        // Q24: use [db], then its principals with their CONNECT permission, then use master.
+        // Use [db], then its principals with their CONNECT permission, then use master.
         static List<Result> DatabaseUsers(Catalog catalog, Session session, string sql)
         {
             const string identifier = @"(\[(?:\]\]|[^\]])*\]|[^\s;\[\]]+)";
@@ -262,7 +262,7 @@ namespace SqlServerStandIn
                 new Column("", ColumnType.NVarChar, 255),
                 new Column("name", ColumnType.NVarChar, SysName),
                 new Column("principal_id", ColumnType.Int),
-                new Column("", ColumnType.NVarChar, 128),
+                new Column("", ColumnType.NVarChar, SysName),
                 new Column("state", ColumnType.Char, 1));
             foreach (var user in db.Users.OrderBy(u => u.Id))
             {

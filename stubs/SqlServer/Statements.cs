@@ -1,5 +1,5 @@
 // Stand-in SQL Server: part of the stand-in for this project's tests and tries, not SQL Server.
-// Statements.cs answers the event-session statements (Q01-Q12 of the contract) from the catalog and
+// Statements.cs answers the event-session statements from the catalog and
 // the recorded events; anything else goes to CatalogQueries. A statement is
 // recognised by a distinctive fragment of its text, with whitespace collapsed and case ignored,
 // and its placeholders (session GUID, folder, ring-buffer id) are pulled out with regexes.
@@ -66,7 +66,7 @@ namespace SqlServerStandIn
             }
         }
 
-        // ---- Q01: the master log file (the event files go beside it) ----
+        // ---- The master log file (the event files go beside it) ----
 
         private static void MasterLog(Catalog catalog, Session session, string text, List<Result> results)
         {
@@ -79,7 +79,7 @@ namespace SqlServerStandIn
             results.Add(rs);
         }
 
-        // ---- Q02-Q04: the event session's life ----
+        // ---- The event session's life ----
 
         private static string SessionName(string text)
         {
@@ -95,7 +95,7 @@ namespace SqlServerStandIn
                 throw new SqlServerError(15247, 1, 16, "User does not have permission to perform this action.");
         }
 
-        /// <summary>Q02: use master; stop the session if it runs; drop it if it is defined.</summary>
+        /// <summary>Use master; stop the session if it runs; drop it if it is defined.</summary>
         private static void CleanUp(Catalog catalog, Session session, string text, List<Result> results)
         {
             if (text.StartsWith("use master"))
@@ -108,7 +108,7 @@ namespace SqlServerStandIn
             results.Add(new Done());
         }
 
-        /// <summary>Q03: define the session (stopped) with its error-number filter and file target.</summary>
+        /// <summary>Define the session (stopped) with its error-number filter and file target.</summary>
         private static void CreateSession(Catalog catalog, Session session, string sql, string text, List<Result> results)
         {
             RequireControlServer(catalog, session);
@@ -120,7 +120,7 @@ namespace SqlServerStandIn
             results.Add(new Done());
         }
 
-        /// <summary>Q04: start the session unless it runs.</summary>
+        /// <summary>Start the session unless it runs.</summary>
         private static void StartSession(string text, List<Result> results)
         {
             string name = SessionName(text);
@@ -129,7 +129,7 @@ namespace SqlServerStandIn
             results.Add(new Done());
         }
 
-        /// <summary>The prefix of Q07/Q08: stop the session if it runs.</summary>
+        /// <summary>The prefix of the event read and the event count: stop the session if it runs.</summary>
         private static void StopIfRunning(string text)
         {
             string name = SessionName(text);
@@ -137,7 +137,7 @@ namespace SqlServerStandIn
                 Events.Stop(name);
         }
 
-        // ---- Q05: the newest security ring-buffer record ----
+        // ---- The newest security ring-buffer record ----
 
         private static void RingBufferMax(List<Result> results)
         {
@@ -147,7 +147,7 @@ namespace SqlServerStandIn
             results.Add(rs);
         }
 
-        // ---- Q06-Q12: reading the file target ----
+        // ---- Reading the file target ----
 
         /// <summary>The events of the files named by the fn_xe_file_target_read_file pattern.</summary>
         private static List<LoginEvent> TargetEvents(string sql)
@@ -158,7 +158,7 @@ namespace SqlServerStandIn
             return Events.Read(m.Groups[1].Value.Replace("''", "'"));
         }
 
-        /// <summary>Q06: wait until the file target holds an event, or until the client's attention.</summary>
+        /// <summary>Wait until the file target holds an event, or until the client's attention.</summary>
         private static void WaitForEvent(string sql, Func<int, bool> waitForAttention)
         {
             while (TargetEvents(sql).Count == 0)
@@ -192,7 +192,7 @@ namespace SqlServerStandIn
             new Column("err_time", ColumnType.VarChar, 125)
         };
 
-        /// <summary>Q07: stop the session, then every distinct event with the ring-buffer records newer than RBID.</summary>
+        /// <summary>Stop the session, then every distinct event with the ring-buffer records newer than the given ring-buffer id.</summary>
         private static void ReadEvents(Catalog catalog, string sql, string text, List<Result> results)
         {
             StopIfRunning(text);
@@ -235,7 +235,7 @@ namespace SqlServerStandIn
             return TargetEvents(sql).Where(e => (Truncate(e.Message) ?? "").EndsWith("]")).ToList();
         }
 
-        /// <summary>Q08: stop the session, then count the login-failure events.</summary>
+        /// <summary>Stop the session, then count the login-failure events.</summary>
         private static void CountEvents(string sql, string text, List<Result> results)
         {
             StopIfRunning(text);
@@ -245,7 +245,7 @@ namespace SqlServerStandIn
             results.Add(rs);
         }
 
-        /// <summary>Q09-Q12: the counted events grouped by one or two keys, with their counts.</summary>
+        /// <summary>The counted events grouped by one or two keys, with their counts.</summary>
         private static void Group(string sql, List<Result> results, Column first, Column second, Func<LoginEvent, object[]> key)
         {
             var rs = new ResultSet();

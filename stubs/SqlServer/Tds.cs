@@ -86,12 +86,11 @@ namespace SqlServerStandIn
         /// <summary>The fields of LOGIN7 the stand-in uses.</summary>
         public static LoginRequest ParseLogin7(byte[] data, out uint tdsVersion, out int packetSize)
         {
-            var r = new TdsReader(data);
             tdsVersion = BitConverter.ToUInt32(data, 4);
             packetSize = BitConverter.ToInt32(data, 8);
             int clientPid = BitConverter.ToInt32(data, 16);
             byte optionFlags2 = data[25];
-            var login = new LoginRequest
+            return new LoginRequest
             {
                 ClientPid = clientPid,
                 HostName = Field(data, 36),
@@ -101,7 +100,6 @@ namespace SqlServerStandIn
                 Database = Field(data, 68),
                 Integrated = (optionFlags2 & 0x80) != 0 || BitConverter.ToUInt16(data, 80) != 0
             };
-            return login;
         }
 
         /// <summary>An (offset, length in characters) pair of LOGIN7 and the UCS-2 text it points to.</summary>
