@@ -32,7 +32,7 @@ namespace Tests
             var window = new ReportDetails();
             AnalyseErrors.CheckApiFailures(failure, window, true);
 
-            string printed = typeof(global::BrasaFen.Reporting).GetField("Stream", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(console).ToString();
+            string printed = typeof(global::BrasaFen.Reporting).GetField("Content", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(console).ToString();
             foreach (string report in new[] { printed, window.GetContent() })
             {
                 Assert.Contains("0xA8E", report);

@@ -53,7 +53,7 @@ namespace BrasaFen
                 MyReader.Close();
                 
                 GALVEFENReport.Write("");
-                string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+                string LoginName = AnalyseErrors.GetUserName(ErrorReader);
                 Cmd.CommandText = String.Format(@"Select name from sys.server_principals where SOUNDEX(name)= SOUNDEX({0}) and type = 'S'", LoginName);
 
                 MyReader = Cmd.ExecuteReader();
@@ -92,7 +92,7 @@ namespace BrasaFen
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
             GALVEFENReport.Write("");
             GALVEFENReport.Write("You are trying to use SQL Server Authentication while using a Windows account name.");
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.WriteFormat("Windows account {0} does exists on this instance.", LoginName);
             GALVEFENReport.WriteFormat("You must use a trusted connection to login as {0}.", LoginName);
             GALVEFENReport.Write("");
@@ -102,7 +102,7 @@ namespace BrasaFen
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}",ErrorReader["err_time"].ToString());
             GALVEFENReport.Write("");
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.WriteFormat("The login {0} is disabled and the password provided is incorrect.",LoginName);
             GALVEFENReport.Write("Execute ");
             GALVEFENReport.WriteFormat("ALTER LOGIN {0}",LoginName);
@@ -117,7 +117,7 @@ namespace BrasaFen
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}",ErrorReader["err_time"].ToString());
             GALVEFENReport.Write("");
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.WriteFormat("The password supplied for login {0} is incorrect.",LoginName);
             GALVEFENReport.Write("");
         }
@@ -146,7 +146,7 @@ namespace BrasaFen
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
 
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             LinkedList<string> LoginMemberships = new LinkedList<string>();
             AnalyseErrors.GetLoginTokenMembership(ServerConnection, LoginMemberships, String.Format(@"declare @tmp_lgns table(account_name varchar(255), type varchar(255), privilege varchar(255), [mapped login name] varchar(255), [permission path] varchar(255))
     if(CHARINDEX('\',{0}) != 0) 
@@ -286,7 +286,7 @@ namespace BrasaFen
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
 
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             LinkedList<string> LoginMemberships = new LinkedList<string>();
             AnalyseErrors.GetLoginTokenMembership(ServerConnection, LoginMemberships, String.Format(@"declare @tmp_lgns table(account_name varchar(255), type varchar(255), privilege varchar(255), [mapped login name] varchar(255), [permission path] varchar(255))
     if(CHARINDEX('\',{0}) != 0) 
@@ -398,7 +398,7 @@ namespace BrasaFen
         {
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());    
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             string CurrentDatabase = ErrorReader["Db_name"].ToString();
             
             SqlDataReader MyReader = null;
@@ -463,7 +463,7 @@ namespace BrasaFen
         {
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             Console.WriteLine("Additional information is required...");
             Console.WriteLine("You are trying to connect to an explicedly specified database.");
             Console.WriteLine("Enter the name of the database. If you don't know the name, press 'Enter'.");
@@ -579,7 +579,7 @@ namespace BrasaFen
         {
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             string LogDefaultDb = "";
           
             SqlDataReader MyReader = null;
@@ -683,7 +683,7 @@ namespace BrasaFen
         {
             GALVEFENReport.Write(ErrorReader["err_message"].ToString() );
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString() );
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             
             GALVEFENReport.Write("");
             GALVEFENReport.Write("The SQL Server Database Engine is using 'Windows Authentication'.");
@@ -710,7 +710,7 @@ namespace BrasaFen
             }
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            AnalyseErrors.GetUseName(ErrorReader);
+            AnalyseErrors.GetUserName(ErrorReader);
             
             GALVEFENReport.Write("");
             GALVEFENReport.Write("No handshake could be established between Server and Client.");
@@ -769,7 +769,7 @@ namespace BrasaFen
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
             GALVEFENReport.Write("");
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.WriteFormat("The login {0} is disabled.", LoginName);
             GALVEFENReport.Write("Execute ");
             GALVEFENReport.WriteFormat("ALTER LOGIN {0}", LoginName);
@@ -791,7 +791,7 @@ namespace BrasaFen
             }
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.WriteFormat("The login {0} is locked out because LockoutThreshold has been reached.", LoginName);
             GALVEFENReport.Write("To unlock the account execute: ");
             GALVEFENReport.WriteFormat("ALTER LOGIN {0}", LoginName);
@@ -813,7 +813,7 @@ namespace BrasaFen
             }
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            string LoginName = AnalyseErrors.GetUseName(ErrorReader);
+            string LoginName = AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.Write("The login password must be changed.");
             GALVEFENReport.Write("To change the password execute: ");
             GALVEFENReport.WriteFormat("ALTER LOGIN {0}", LoginName);
@@ -833,7 +833,7 @@ namespace BrasaFen
             }
             GALVEFENReport.Write(ErrorReader["err_message"].ToString());
             GALVEFENReport.WriteFormat("Time of error: {0}", ErrorReader["err_time"].ToString());
-            AnalyseErrors.GetUseName(ErrorReader);
+            AnalyseErrors.GetUserName(ErrorReader);
             GALVEFENReport.Write("The login password was set with the MUST_CHANGE option.");
             GALVEFENReport.Write("The login password must be changed.");
             GALVEFENReport.Write("SQL Server must prompt for an updated password.");
@@ -842,7 +842,7 @@ namespace BrasaFen
             AnalyseErrors.LastStatus = (int)ErrorReader["err_state"];
         }
 
-        public static void GetStatistics(SqlConnection ServerConnection, Reporting GALVEFENReport,string exePath,string xFileName)
+        public static void GetStatistics(SqlConnection ServerConnection, Reporting GALVEFENReport,string eventFileFolder,string xFileName)
         {
             SqlDataReader MyReader = null;
             
@@ -851,7 +851,7 @@ namespace BrasaFen
                 SqlCommand Cmd = new SqlCommand(String.Format(@"if exists(select * from sys.dm_xe_sessions where name='galvefen_session_{1}') alter event session [galvefen_session_{1}] on server state = stop;
     select count(*)
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
-    where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']'", exePath, xFileName), ServerConnection);
+    where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']'", eventFileFolder, xFileName), ServerConnection);
             
                 Cmd.CommandTimeout = 90;
 
@@ -881,7 +881,7 @@ namespace BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select err_number , err_state, count (*) from tEvents
-    group by err_number , err_state", exePath, xFileName);
+    group by err_number , err_state", eventFileFolder, xFileName);
                 
                 MyReader = Cmd.ExecuteReader();
 
@@ -909,7 +909,7 @@ namespace BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select client_app_name, count (*) from tEvents
-    group by client_app_name", exePath, xFileName);
+    group by client_app_name", eventFileFolder, xFileName);
 
                 
                 MyReader = Cmd.ExecuteReader();
@@ -937,7 +937,7 @@ namespace BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select client_hostname, count (*) from tEvents
-    group by client_hostname", exePath, xFileName);
+    group by client_hostname", eventFileFolder, xFileName);
 
                 
                 MyReader = Cmd.ExecuteReader();
@@ -966,7 +966,7 @@ namespace BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select coalesce(username, session_nt_username), count (*) from tEvents
-    group by coalesce(username, session_nt_username)", exePath, xFileName);
+    group by coalesce(username, session_nt_username)", eventFileFolder, xFileName);
 
                 
                 MyReader = Cmd.ExecuteReader();

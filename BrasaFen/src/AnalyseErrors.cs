@@ -305,7 +305,7 @@ namespace BrasaFen
                 // A code that is not valid hex, or that is too large for int, throws and comes
                 // back as "Unknown error".
                 int dwMessageId = int.Parse(ErrorCode, NumberStyles.HexNumber);
-                int ret = FormatMessage(dwFlags, IntPtr.Zero, dwMessageId, 0, out lpBuffer, 0, IntPtr.Zero);
+                FormatMessage(dwFlags, IntPtr.Zero, dwMessageId, 0, out lpBuffer, 0, IntPtr.Zero);
                 if(lpBuffer == null || lpBuffer.Length == 0)
                     return "Unknown error";
                 return lpBuffer.ToString();
@@ -318,7 +318,7 @@ namespace BrasaFen
 
         //makes sure that user name is in correct format(started with ' and ended with ')
         //check for another potential user name in the sessions table.
-        public static string GetUseName(DataRow ErrorReader)
+        public static string GetUserName(DataRow ErrorReader)
         {
             // ToString on a DBNull cell gives "", so a null column counts as absent here.
             string ErrorMessage = ErrorReader["err_message"].ToString();
@@ -370,8 +370,7 @@ namespace BrasaFen
                 XPathNavigator nav = xpathDoc.CreateNavigator();
                 // The query yields only row elements directly under a root element named root.
                 // Other shapes give an empty iterator, not null.
-                XPathNodeIterator iter = nav.Select("/root/row");
-                return iter;
+                return nav.Select("/root/row");
             }
             catch
             {
@@ -379,7 +378,7 @@ namespace BrasaFen
             }
         }
 
-        public static int GetLoginTokenMembership(SqlConnection ServerConnection, LinkedList<string> LoginTokens, string SQLCommandTest,
+        public static int GetLoginTokenMembership(SqlConnection ServerConnection, LinkedList<string> LoginTokens, string SQLCommandText,
             bool Sid)
         {
             SqlDataReader GetTokensReader = null;
@@ -387,13 +386,13 @@ namespace BrasaFen
             {
                 // Tokens read before a failure stay in LoginTokens. A caller that ignores the -1
                 // then sees a partial list.
-                SqlCommand SQLStatement = new SqlCommand(SQLCommandTest, ServerConnection);
+                SqlCommand SQLStatement = new SqlCommand(SQLCommandText, ServerConnection);
                 GetTokensReader = SQLStatement.ExecuteReader();
                 while (GetTokensReader.Read())
                 {
                     string str = GetTokensReader.GetValue(0).ToString();
                     // Sids are stored as returned so they match convert(...,1) output. Names are
-                    // wrapped in single quotes, the same form GetUseName returns.
+                    // wrapped in single quotes, the same form GetUserName returns.
                     if(Sid)
                         LoginTokens.AddLast(str);
                     else
@@ -477,7 +476,7 @@ namespace BrasaFen
                 UserMapReader = SQLUserMembership.ExecuteReader();
                 // callback will set to true, if connect is granted on any group this user belongs to
                 // or on the user itsef
-                bool CheckForKillConnection = false;
+                bool MadeDecision = false;
                 string fGuest = "R";  // Revoke
                 // A single pass over the rows sets both flags. The database name is quoted as an
                 // identifier, so a name containing ']' still refers to that one database.
@@ -504,7 +503,7 @@ namespace BrasaFen
                                     // A deny on a user or group also sets the flag. The "not
                                     // mapped" message below is then suppressed, because the deny
                                     // has already been reported.
-                                    CheckForKillConnection = true;
+                                    MadeDecision = true;
                                 }
                             }
                                 
@@ -515,14 +514,14 @@ namespace BrasaFen
                                 if (UserMapReader.GetValue(1).ToString().Equals("guest"))
                                     fGuest = "G";
                                 else
-                                    CheckForKillConnection = true;
+                                    MadeDecision = true;
                             }
                         }
                     }
                 }
 
                 // we didn't finds any groups or users to grant or deny the connect
-                if(!CheckForKillConnection && fGuest != "G")
+                if(!MadeDecision && fGuest != "G")
                 {
                     GALVEFENReport.WriteFormat("Login {0} is not mapped to any database user who has a CONNECT permission in the database.", UserNameProvided);                    
                     // The format string has no placeholder, so the argument passed is not shown in

@@ -244,18 +244,18 @@ namespace BrasaFen
                 // there. I found out only reading from the file will flush them.
                 // That's why read the file until at least something has been flushed.
                 // After the write events to a file, it reads the file to force all events to be written to the output file.
-                SqlCommand sqlcreate2 = new SqlCommand();
+                SqlCommand sqlwait = new SqlCommand();
                 // The loop polls once a second until the file target returns at least one event.
                 // If nothing was recorded, it waits until the 90-second command timeout fires a
                 // SqlException. That is why the SQL exception message lists "no authentication
                 // errors" and "timeout" as possible causes.
-                sqlcreate2.CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
+                sqlwait.CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
                                         end", path, SessionIdentifier);
-                sqlcreate2.Connection = ServerConnection;
-                sqlcreate2.CommandTimeout = 90; // Timeout in second if no result is returned by select statement
-                sqlcreate2.ExecuteNonQuery();
+                sqlwait.Connection = ServerConnection;
+                sqlwait.CommandTimeout = 90; // Timeout in second if no result is returned by select statement
+                sqlwait.ExecuteNonQuery();
 
                 // Stop XE session and get data from its output
                 SqlCommand sqlget = new SqlCommand();
@@ -348,10 +348,10 @@ namespace BrasaFen
                     if (reader != null) reader.Close();
                     // Just checking the XE session once again to delete it if it still exists and connection is alive.
                     // It also may generate an error if connection has been lost. So that's why 'try' here.
-                    SqlCommand sqlget = new SqlCommand(string.Format(@"use master;
+                    SqlCommand sqlcleanup = new SqlCommand(string.Format(@"use master;
     if exists(select * from sys.dm_xe_sessions where name='galvefen_session_{0}') alter event session [galvefen_session_{0}] on server state = stop;
     if exists(select * from sys.server_event_sessions where name='galvefen_session_{0}') drop event session [galvefen_session_{0}] on server;", SessionIdentifier), ServerConnection);
-                    sqlget.ExecuteNonQuery();
+                    sqlcleanup.ExecuteNonQuery();
                     ServerConnection.Close();
                 }
                 catch (Exception ex)
@@ -440,17 +440,17 @@ namespace BrasaFen
                 // there. I found out only reading from the file will flush them.
                 // That's why read the file until at least something has been flushed.
                 // After the write events to a file, it reads the file to force all events to be written to the output file.
-                SqlCommand sqlcreate2 = new SqlCommand();
+                SqlCommand sqlwait = new SqlCommand();
                 // This is the same flush wait as in diagnosis mode. If no login failure happened
                 // during monitoring, it ends in a timeout SqlException and no statistics are
                 // written.
-                sqlcreate2.CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
+                sqlwait.CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
                                         end", path, SessionIdentifier);
-                sqlcreate2.Connection = ServerConnection;
-                sqlcreate2.CommandTimeout = 90; // Timeout in second if no result is returned by select statement
-                sqlcreate2.ExecuteNonQuery();
+                sqlwait.Connection = ServerConnection;
+                sqlwait.CommandTimeout = 90; // Timeout in second if no result is returned by select statement
+                sqlwait.ExecuteNonQuery();
 
                 // The end time includes the flush wait, so the reported elapsed time can be up to
                 // about 90 seconds longer than the time the user actually waited.
@@ -506,10 +506,10 @@ namespace BrasaFen
                     if (reader != null) reader.Close();
                     // Just checking the XE session once again to delete it if it still exists and connection is alive.
                     // It also may generate an error if connection has been lost. So that's why 'try' here.
-                    SqlCommand sqlget = new SqlCommand(string.Format(@"use master;
+                    SqlCommand sqlcleanup = new SqlCommand(string.Format(@"use master;
     if exists(select * from sys.dm_xe_sessions where name='galvefen_session_{0}') alter event session [galvefen_session_{0}] on server state = stop;
     if exists(select * from sys.server_event_sessions where name='galvefen_session_{0}') drop event session [galvefen_session_{0}] on server;", SessionIdentifier), ServerConnection);
-                    sqlget.ExecuteNonQuery();
+                    sqlcleanup.ExecuteNonQuery();
                     ServerConnection.Close();
                 }
                 catch (Exception ex)

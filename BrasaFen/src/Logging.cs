@@ -10,7 +10,7 @@ namespace BrasaFen
     /// </summary>
     internal static class Logging
     {
-        private static StringBuilder Stream;
+        private static StringBuilder Content;
         private static DateTime CurrentTime;
 
         // This function is used to log the exception messages in GALVEFENErrorLog.txt file.
@@ -18,8 +18,8 @@ namespace BrasaFen
         {
             // write the exception message to the error log file.
             CurrentTime = DateTime.Now;
-            Stream = new StringBuilder(string.Format("\r\n{0} Authentication troubleshooter Error logging. \r\n", CurrentTime.ToString()));
-            Stream.AppendLine(Error);
+            Content = new StringBuilder(string.Format("\r\n{0} Authentication troubleshooter Error logging. \r\n", CurrentTime.ToString()));
+            Content.AppendLine(Error);
             string fileName = "GALVEFENErrorLog.txt";
             try
             {
@@ -27,11 +27,11 @@ namespace BrasaFen
                 // result.
                 if (!File.Exists(fileName))
                 {
-                    File.WriteAllText(fileName, Stream.ToString());
+                    File.WriteAllText(fileName, Content.ToString());
                 }
                 else
                 {
-                    File.AppendAllText(fileName, Stream.ToString());
+                    File.AppendAllText(fileName, Content.ToString());
                 }
             }
             catch (Exception)

@@ -9,11 +9,11 @@ namespace BrasaFen
     /// </summary>
     internal class Reporting
     {
-        private StringBuilder Stream = null;
+        private StringBuilder Content = null;
 
         public Reporting()
         {
-            Stream = new StringBuilder("\r\n========================================================= \r\n");
+            Content = new StringBuilder("\r\n========================================================= \r\n");
         }
         
         /// <summary>
@@ -21,12 +21,12 @@ namespace BrasaFen
         /// </summary>
         public Reporting(Reporting rpt)
         {
-            Stream = new StringBuilder(rpt.Stream.ToString());
+            Content = new StringBuilder(rpt.Content.ToString());
         }
 
         public bool Write(string NewString)
         {
-            Stream.AppendLine(NewString);
+            Content.AppendLine(NewString);
             return true;
         }
         
@@ -36,8 +36,8 @@ namespace BrasaFen
         /// </summary>
         public bool WriteFormat(string NewString, object obj)
         {
-            Stream.AppendFormat(NewString, obj);
-            Stream.AppendLine();
+            Content.AppendFormat(NewString, obj);
+            Content.AppendLine();
             return true;
         }
 
@@ -97,16 +97,15 @@ namespace BrasaFen
                         // 0 means the file did not exist, so it is created; 1 overwrites it.
                         if(1 == fileAction || 0 == fileAction)
                         {
-                            File.WriteAllText(name, Stream.ToString());
+                            File.WriteAllText(name, Content.ToString());
                         }
                         else if(2 == fileAction)
                         {
-                            File.AppendAllText(name, Stream.ToString());
+                            File.AppendAllText(name, Content.ToString());
                         }
                         else
                         {
-                            ApplicationException e = new ApplicationException("Unknown action");
-                            throw e;
+                            throw new ApplicationException("Unknown action");
                         }
                     }
                     catch (Exception e)
@@ -131,7 +130,7 @@ namespace BrasaFen
 
         public void Print()
         {
-            Console.Write(Stream.ToString());
+            Console.Write(Content.ToString());
         }
     }
 }
