@@ -655,7 +655,7 @@ namespace SQLLoginHelper.BrasaFen
             SetLastErrorAndStatus(errorReader);
         }
 
-        public static void GetStatistics(SqlConnection serverConnection, ReportDetails galvefenReport, string exePath, string xFileName)
+        public static void GetStatistics(SqlConnection serverConnection, ReportDetails galvefenReport, string eventFileFolder, string xFileName)
         {
             SqlDataReader serverReader = null;
             try
@@ -665,7 +665,7 @@ namespace SQLLoginHelper.BrasaFen
                         @"if exists(select * from sys.dm_xe_sessions where name='galvefen_session_{1}') alter event session [galvefen_session_{1}] on server state = stop;
     select count(*)
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
-    where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']'", exePath, xFileName), 
+    where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']'", eventFileFolder, xFileName), 
                     serverConnection);
                 serverCommand.CommandTimeout = 90;
                 serverReader = serverCommand.ExecuteReader();
@@ -690,7 +690,7 @@ namespace SQLLoginHelper.BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select err_number , err_state, count (*) from tEvents
-    group by err_number , err_state", exePath, xFileName);
+    group by err_number , err_state", eventFileFolder, xFileName);
                 serverReader = serverCommand.ExecuteReader();
                 galvefenReport.Write(BrasaFenResources.ErrorsByType);
                 galvefenReport.Write(BrasaFenResources.StatisticsSeparatorLine);
@@ -715,7 +715,7 @@ namespace SQLLoginHelper.BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select client_app_name, count (*) from tEvents
-    group by client_app_name", exePath, xFileName);
+    group by client_app_name", eventFileFolder, xFileName);
                 serverReader = serverCommand.ExecuteReader();
                 galvefenReport.Write(BrasaFenResources.ErrorsByClientApplication);
                 galvefenReport.Write(BrasaFenResources.StatisticsSeparatorLine);
@@ -739,7 +739,7 @@ namespace SQLLoginHelper.BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select client_hostname, count (*) from tEvents
-    group by client_hostname", exePath, xFileName);
+    group by client_hostname", eventFileFolder, xFileName);
                 serverReader = serverCommand.ExecuteReader();
                 galvefenReport.Write(BrasaFenResources.ErrorsByClientHost);
                 galvefenReport.Write(BrasaFenResources.StatisticsSeparatorLine);
@@ -763,7 +763,7 @@ namespace SQLLoginHelper.BrasaFen
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     where Right(CONVERT(xml, f.event_data).value('(/event/data/value)[5]','nvarchar(255)'),1) = ']')
     Select coalesce(username, session_nt_username), count (*) from tEvents
-    group by coalesce(username, session_nt_username)", exePath, xFileName);
+    group by coalesce(username, session_nt_username)", eventFileFolder, xFileName);
                 serverReader = serverCommand.ExecuteReader();
                 galvefenReport.Write(BrasaFenResources.ErrorsByUser);
                 galvefenReport.Write(BrasaFenResources.StatisticsSeparatorLine);

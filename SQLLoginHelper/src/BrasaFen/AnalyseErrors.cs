@@ -453,13 +453,13 @@ namespace SQLLoginHelper.BrasaFen
         /// otherwise. Returns 0 on success and -1 on any error; rows read before the error stay in
         /// the list. The reader is closed on both paths.
         /// </summary>
-        public static int GetLoginTokenMembership(SqlConnection serverConnection, LinkedList<string> loginTokens, string sqlCommandTest, bool sid)
+        public static int GetLoginTokenMembership(SqlConnection serverConnection, LinkedList<string> loginTokens, string sqlCommandText, bool sid)
         {
             // if sid==true, add sid value..., else if sid==false add local name value
             SqlDataReader loginReader = null;
             try
             {
-                var checkSidCommand = new SqlCommand(sqlCommandTest, serverConnection);
+                var checkSidCommand = new SqlCommand(sqlCommandText, serverConnection);
                 loginReader = checkSidCommand.ExecuteReader();
                 while (loginReader.Read())
                 {
@@ -664,16 +664,16 @@ namespace SQLLoginHelper.BrasaFen
                         {
                             // An empty ErrorCode fails to parse, so the message becomes
                             // UnknownError.
-                            var outeCode = apiError.GetAttribute("ErrorCode", string.Empty);
+                            var errorCode = apiError.GetAttribute("ErrorCode", string.Empty);
                             galvefenReport.WriteFormat(BrasaFenResources.WinApiFailed, apiError.GetAttribute("APIName", string.Empty));
-                            var apiCallErrorMsg = GetErrorMessage(outeCode);
-                            galvefenReport.WriteFormat(BrasaFenResources.WithError, outeCode);
+                            var apiCallErrorMsg = GetErrorMessage(errorCode);
+                            galvefenReport.WriteFormat(BrasaFenResources.WithError, errorCode);
                             galvefenReport.Write(apiCallErrorMsg);
                             galvefenReport.Write(BrasaFenResources.CheckMSDNToSeeWhatCouldCauseThisError);
 
                             // Both the code text and the API name must match for the lockout
                             // advice.
-                            if ((outeCode.Equals(ServerAccountLockedOutErr, System.StringComparison.OrdinalIgnoreCase)) &&
+                            if ((errorCode.Equals(ServerAccountLockedOutErr, System.StringComparison.OrdinalIgnoreCase)) &&
                                 (apiError.GetAttribute("APIName", string.Empty).Equals("NetValidatePasswordPolicy", System.StringComparison.OrdinalIgnoreCase)))
                             // 0x1F (server account probably locked out)
                             {

@@ -31,12 +31,12 @@ namespace SQLLoginHelper.BrasaFen
             string xFileName = xEventSessionParams.XFileName;
             // The path is spliced into T-SQL string literals, so single quotes are doubled. For
             // example, C:\O'Data becomes C:\O''Data.
-            string exePath = EscapeLiteral(xEventSessionParams.ExePath);
-            int lastTmpStamp = xEventSessionParams.LastTmpStamp;
+            string eventFileFolder = EscapeLiteral(xEventSessionParams.EventFileFolder);
+            int lastRbEntryId = xEventSessionParams.LastRbEntryId;
 
-            SqlDataReader resultsTable = null;
-            ReportDetails report = new ReportDetails();
-            ReportDetails permissions = new ReportDetails();
+            SqlDataReader resultsReader = null;
+            ReportDetails msReport = new ReportDetails();
+            ReportDetails galvefenReport = new ReportDetails();
 
             try
             {
@@ -44,22 +44,22 @@ namespace SQLLoginHelper.BrasaFen
                 // Polls once a second until the file target holds an event. Because of the
                 // 90-second timeout, a run with no failed login ends in a SqlException instead of
                 // blocking forever.
-                SqlCommand qt1 = new SqlCommand
+                SqlCommand waitCommand = new SqlCommand
                                     {
                                         CommandText = string.Format(
                                             @"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
-                                        end", exePath, xFileName),
+                                        end", eventFileFolder, xFileName),
                                         Connection = serverConnection,
                                         CommandTimeout = 90
                                     };
-                qt1.ExecuteNonQuery();
+                waitCommand.ExecuteNonQuery();
 
                 // Stops the session before reading so no more events are appended. Only
-                // ring-buffer records with an id above lastTmpStamp are included, which keeps out
+                // ring-buffer records with an id above lastRbEntryId are included, which keeps out
                 // security errors from before the session existed.
-                resultsTable = new SqlCommand
+                resultsReader = new SqlCommand
                                  {
                                      CommandText = string.Format(@"if exists(select * from sys.dm_xe_sessions where name='galvefen_session_{1}') alter event session [galvefen_session_{1}] on server state = stop;
     select DISTINCT f.object_name as event, CONVERT(xml, f.event_data).value('(/event/data/value)[1]','int') as 'err_number', 
@@ -77,7 +77,7 @@ namespace SQLLoginHelper.BrasaFen
     CONVERT(xml, f.event_data).value('(/event/@timestamp)[1]','varchar(125)') as 'err_time'
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     order by 'err_number', 'err_state', 'err_message' desc",
-                                    exePath, xFileName, lastTmpStamp),
+                                    eventFileFolder, xFileName, lastRbEntryId),
                                      CommandTimeout = 90,
                                      Connection = serverConnection
                                  }.ExecuteReader();
@@ -87,24 +87,24 @@ namespace SQLLoginHelper.BrasaFen
 
                     // An empty result still goes through SendMsReport with an empty table, so the
                     // report always gets built.
-                    if (!resultsTable.HasRows)
+                    if (!resultsReader.HasRows)
                     {
                         Console.WriteLine(BrasaFenResources.NoAuthentificationErrorsFound);
                     }
                     else
                     {
                         Console.WriteLine(BrasaFenResources.Analyzing);
-                        tableResultSet.Load(resultsTable);
+                        tableResultSet.Load(resultsReader);
                     }
                     // The reader is closed before analysis because FindErrorAndAnalyse reuses the
                     // same connection, and it cannot run commands while a reader is open on it.
-                    resultsTable.Close();
+                    resultsReader.Close();
 
                     foreach (DataRow currentRow in tableResultSet.Rows)
                     {
-                        AnalyseErrors.FindErrorAndAnalyse(currentRow, serverConnection, permissions);
+                        AnalyseErrors.FindErrorAndAnalyse(currentRow, serverConnection, galvefenReport);
                     }
-                    report = AnalyseErrors.SendMsReport(tableResultSet, permissions);
+                    msReport = AnalyseErrors.SendMsReport(tableResultSet, galvefenReport);
                 }
             }
             catch (SqlException ex)
@@ -121,12 +121,12 @@ namespace SQLLoginHelper.BrasaFen
             {
                 // Runs on success and on failure, so the server-side session never outlives the
                 // run. A reader left open by a failed step would make the cleanup fail.
-                if (resultsTable != null)
-                    resultsTable.Close();
+                if (resultsReader != null)
+                    resultsReader.Close();
                 Cleanup(xFileName, serverConnection);
             }
 
-            return new Report(permissions, report);
+            return new Report(galvefenReport, msReport);
         }
 
         private static string EscapeLiteral(string value)
@@ -161,26 +161,26 @@ namespace SQLLoginHelper.BrasaFen
             Console.WriteLine(BrasaFenResources.PreparingXEvent, serverConnection.DataSource);
 
             string xFileName = string.Empty;
-            string exePath = SetupXEventSession(serverConnection, ref xFileName);
+            string eventFileFolder = SetupXEventSession(serverConnection, ref xFileName);
 
             // Records the highest security ring-buffer id at start; it stays 0 when the buffer is
             // empty (MAX returns NULL). Later reads compare against it to skip older entries.
-            SqlCommand cmd3 = new SqlCommand("Select MAX(CONVERT(xml, record).value('(/Record/@id)[1]','int')) from sys.dm_os_ring_buffers where ring_buffer_type = 'RING_BUFFER_SECURITY_ERROR'", serverConnection);
-            SqlDataReader query3 = cmd3.ExecuteReader();
+            SqlCommand lastRbEntryCommand = new SqlCommand("Select MAX(CONVERT(xml, record).value('(/Record/@id)[1]','int')) from sys.dm_os_ring_buffers where ring_buffer_type = 'RING_BUFFER_SECURITY_ERROR'", serverConnection);
+            SqlDataReader lastRbEntryReader = lastRbEntryCommand.ExecuteReader();
 
-            int lastTmpStamp = 0;
-            if (query3.Read())
+            int lastRbEntryId = 0;
+            if (lastRbEntryReader.Read())
             {
-                lastTmpStamp = query3.IsDBNull(0) ? 0 : query3.GetInt32(0);
+                lastRbEntryId = lastRbEntryReader.IsDBNull(0) ? 0 : lastRbEntryReader.GetInt32(0);
             }
-            query3.Close();
+            lastRbEntryReader.Close();
 
             Console.WriteLine(BrasaFenResources.XEventSessionReady);
             return new XEventSessionParams
                       {
                           XFileName = xFileName,
-                          ExePath = exePath,
-                          LastTmpStamp = lastTmpStamp,
+                          EventFileFolder = eventFileFolder,
+                          LastRbEntryId = lastRbEntryId,
                           ServerConnection = serverConnection
                       };
         }
@@ -227,15 +227,15 @@ namespace SQLLoginHelper.BrasaFen
             // GUID contains no quote characters, so it is not escaped.
             xFileName = Guid.NewGuid().ToString();
 
-            string exePath;
+            string eventFileFolder;
             SqlCommand cmd = new SqlCommand(@"use master
     select filename from sys.sysfiles where name = 'mastlog'", serverConnection);
             SqlDataReader sqlQueryResultReader = cmd.ExecuteReader();
             if (sqlQueryResultReader.Read())
             {
-                exePath = sqlQueryResultReader.GetValue(0).ToString();
+                eventFileFolder = sqlQueryResultReader.GetValue(0).ToString();
                 // Keeps the directory part only. For example, C:\Data\mastlog.ldf becomes C:\Data.
-                exePath = exePath.Substring(0, exePath.LastIndexOf("\\"));
+                eventFileFolder = eventFileFolder.Substring(0, eventFileFolder.LastIndexOf("\\"));
             }
             else
             {
@@ -266,7 +266,7 @@ namespace SQLLoginHelper.BrasaFen
                      where error = 18451 or error = 18452 or error = 18456 or error = 18458 or error = 18459 or error = 18460 or error = 18461 or error = 18462 or error = 18463 or error = 18464 or error = 18465 or error = 18466 or error = 18467 or error = 18468 or error = 18470 or error = 18471 or error = 18486 or error = 18487 or error = 18488
                     )
                     add target package0.asynchronous_file_target (set filename = '{0}\GALVEFEN_{1}.xel', metadatafile = '{0}\GALVEFEN_{1}.xem') with (startup_state = off)",
-                                         EscapeLiteral(exePath), xFileName),
+                                         EscapeLiteral(eventFileFolder), xFileName),
                                      Connection = serverConnection
                                  };
             cmd2.ExecuteNonQuery();
@@ -276,7 +276,7 @@ namespace SQLLoginHelper.BrasaFen
                     @"if not exists(select * from sys.dm_xe_sessions where name='galvefen_session_{0}') alter event session [galvefen_session_{0}] on server state = start",
                     xFileName), serverConnection);
             cmd3.ExecuteNonQuery();
-            return exePath;
+            return eventFileFolder;
         }
 
         private static void NotifyConnectionLostAndSeeErrorLog()
@@ -312,7 +312,7 @@ namespace SQLLoginHelper.BrasaFen
             ReportDetails report = new ReportDetails();
 
             string xFileName = xEventSessionParams.XFileName;
-            string exePath = xEventSessionParams.ExePath;
+            string eventFileFolder = xEventSessionParams.EventFileFolder;
             
             try
             {
@@ -321,17 +321,17 @@ namespace SQLLoginHelper.BrasaFen
             DateTime callStart = DateTime.Now;
             Console.WriteLine(BrasaFenResources.MonitoringStarted);
             Console.WriteLine(BrasaFenResources.RetrievingData);
-            SqlCommand qt1 = new SqlCommand
+            SqlCommand waitCommand = new SqlCommand
                                  {
                                      CommandText = string.Format(
                                          @"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
-                                        end", EscapeLiteral(exePath), xFileName),
+                                        end", EscapeLiteral(eventFileFolder), xFileName),
                                      Connection = serverConnection,
                                      CommandTimeout = 90
                                  };
-            qt1.ExecuteNonQuery();
+            waitCommand.ExecuteNonQuery();
 
             {
                 DateTime xEventEndTime = DateTime.Now;
@@ -343,7 +343,7 @@ namespace SQLLoginHelper.BrasaFen
                 report.Write(BrasaFenResources.TimeElapsed);
                 report.WriteFormat("{0,21}", timeElapsed);
 
-                Analyse.GetStatistics(serverConnection, report, exePath, xFileName);
+                Analyse.GetStatistics(serverConnection, report, eventFileFolder, xFileName);
                 report.Write(BrasaFenResources.SeparatingLine);
             }
             }

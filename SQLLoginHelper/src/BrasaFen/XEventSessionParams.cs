@@ -9,11 +9,11 @@ namespace SQLLoginHelper.BrasaFen
     {
         #region Fields
 
-        private string _exePath;
+        private string _eventFileFolder;
         /// <summary>
         /// Starts at 0 until a caller sets it.
         /// </summary>
-        private int _lastTmpStmp = 0;
+        private int _lastRbEntryId = 0;
         private string _xFileName;
 
         /// <summary>
@@ -24,16 +24,16 @@ namespace SQLLoginHelper.BrasaFen
         #endregion
         #region Properties
 
-        public string ExePath
+        public string EventFileFolder
         {
-            get { return _exePath; }
-            set { _exePath = value; }
+            get { return _eventFileFolder; }
+            set { _eventFileFolder = value; }
         }
 
-        public int LastTmpStamp
+        public int LastRbEntryId
         {
-            get { return _lastTmpStmp; }
-            set { _lastTmpStmp = value; }
+            get { return _lastRbEntryId; }
+            set { _lastRbEntryId = value; }
         }
 
         public string XFileName

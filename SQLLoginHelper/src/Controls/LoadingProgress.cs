@@ -15,7 +15,7 @@ namespace SQLLoginHelper.Controls
 
         #region Private fields
 
-        private int _сounter;
+        private int _counter;
         private string[] _loadingTexts;
 
         #endregion
@@ -48,9 +48,9 @@ namespace SQLLoginHelper.Controls
 
         private void tmrLoading_Tick(object sender, EventArgs e)
         {
-            _сounter++;
+            _counter++;
             // The counter is advanced before indexing, so ticks 1..5 show 1, 2, 3, 0, 1 dots.
-            lblLoading.Text = _loadingTexts[_сounter % MaxIndicatorCharacters];
+            lblLoading.Text = _loadingTexts[_counter % MaxIndicatorCharacters];
         }
 
         #endregion
@@ -77,7 +77,7 @@ namespace SQLLoginHelper.Controls
         {
             tmrLoading.Enabled = false;
             // Reset so every Start cycles from the same point.
-            _сounter = 0;
+            _counter = 0;
             Visible = false;
         }
 

@@ -438,16 +438,16 @@ namespace SQLLoginHelper.Forms
 
             foreach (DataRow row in table.Rows)
             {
-                SqlConnectionStringBuilder connectionString = new SqlConnectionStringBuilder();
-                connectionString.DataSource = row["ServerName"].ToString();
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+                builder.DataSource = row["ServerName"].ToString();
                 // A named instance is reached as server\instance.
                 if (!string.IsNullOrEmpty(row["InstanceName"].ToString()))
-                    connectionString.DataSource += "\\" + row["InstanceName"];
+                    builder.DataSource += "\\" + row["InstanceName"];
 
-                string cs = connectionString.ConnectionString;
-                if (previousConnectionStrings.Contains(connectionString.DataSource))
+                string cs = builder.ConnectionString;
+                if (previousConnectionStrings.Contains(builder.DataSource))
                 {
-                    cs = previousConnectionStrings[connectionString.DataSource];
+                    cs = previousConnectionStrings[builder.DataSource];
                 }
 
                 AddToServersComboBox(cs);

@@ -15,11 +15,6 @@ using SQLLoginHelper.BrasaFen;
 
 namespace SQLLoginHelper.Forms
 {
-    using System.Data;
-    using System.Drawing;
-
-    using global::SQLLoginHelper.BrasaFen;
-
     public partial class MainForm : Form
     {
         // models/entities
@@ -312,8 +307,7 @@ namespace SQLLoginHelper.Forms
                 Invoke(new StateChangeEventHandler(OnConnectionStateChange), sender, e);
                 return;
             }
-            var queriedConnectionState = e.CurrentState;
-            if (queriedConnectionState == ConnectionState.Open) {
+            if (e.CurrentState == ConnectionState.Open) {
                 SetConnectionStatusOnLine();
             } else {
                 SetConnectionStatusOffLine();

@@ -83,9 +83,9 @@ namespace SQLLoginHelper.UserFriendly
             {
                 // get user name - delete domain name
                 userName = user.Name;
-                int slashIndext = userName.IndexOf(@"\");
-                if (slashIndext != -1)
-                    userName = userName.Substring(slashIndext + 1, userName.Length - slashIndext - 1);
+                int slashIndex = userName.IndexOf(@"\");
+                if (slashIndex != -1)
+                    userName = userName.Substring(slashIndex + 1, userName.Length - slashIndex - 1);
             }
 
             return userName;

@@ -46,8 +46,8 @@ namespace SSAT.BrasaFen {
 
             SqlConnection ServerConnection = xEventSessionParams.ServerConnection;
             string xFileName = xEventSessionParams.XFileName;
-            string exePath = xEventSessionParams.ExePath;
-            int lastTmpStamp = xEventSessionParams.LastTmpStamp;
+            string eventFileFolder = xEventSessionParams.EventFileFolder;
+            int lastRbEntryId = xEventSessionParams.LastRbEntryId;
             SqlDataReader dr = null;
             ReportDetails report = new ReportDetails();
             ReportDetails rawData = new ReportDetails();
@@ -57,7 +57,7 @@ namespace SSAT.BrasaFen {
                     CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
-                                        end", EscapeSqlLiteral(exePath), xFileName),
+                                        end", EscapeSqlLiteral(eventFileFolder), xFileName),
                     Connection = ServerConnection,
                     CommandTimeout = 90
                 }.ExecuteNonQuery();
@@ -80,7 +80,7 @@ namespace SSAT.BrasaFen {
     CONVERT(xml, f.event_data).value('(/event/@timestamp)[1]','varchar(125)') as 'err_time'
     from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null) f 
     order by 'err_number', 'err_state', 'err_message' desc",
-                                EscapeSqlLiteral(exePath), xFileName, lastTmpStamp),
+                                EscapeSqlLiteral(eventFileFolder), xFileName, lastRbEntryId),
                     CommandTimeout = 90,
                     Connection = ServerConnection
                 }.ExecuteReader();
@@ -138,21 +138,21 @@ namespace SSAT.BrasaFen {
         public static XEventSessionParams CreateXEventSession(SqlConnection serverConnection) {
             System.Console.WriteLine(BrasaFenResources.PreparingXEvent, serverConnection.DataSource);
             string xFileName = string.Empty;
-            string exePath = SetupXEventSession(serverConnection, ref xFileName);
+            string eventFileFolder = SetupXEventSession(serverConnection, ref xFileName);
             // Get last timestamp to eliminate later possible conflicts
             var command = new SqlCommand(@"Select MAX(CONVERT(xml, record).value('(/Record/@id)[1]','int')) from sys.dm_os_ring_buffers where ring_buffer_type = 'RING_BUFFER_SECURITY_ERROR'", serverConnection);
             SqlDataReader dr = command.ExecuteReader();
-            var lastTmpStamp = 0;
+            var lastRbEntryId = 0;
             if (dr.Read()) {
-                lastTmpStamp = dr.IsDBNull(0) ? 0 : dr.GetInt32(0);
+                lastRbEntryId = dr.IsDBNull(0) ? 0 : dr.GetInt32(0);
             }
             dr.Close();
             System.Console.WriteLine(BrasaFenResources.XEventSessionReady);
 
             var result = new XEventSessionParams {
                 XFileName = xFileName,
-                ExePath = exePath,
-                LastTmpStamp = lastTmpStamp,
+                EventFileFolder = eventFileFolder,
+                LastRbEntryId = lastRbEntryId,
                 ServerConnection = serverConnection,
             };
 
@@ -179,14 +179,14 @@ namespace SSAT.BrasaFen {
 
         private static string SetupXEventSession(SqlConnection serverConnection, ref string xFileName) {
             xFileName = Guid.NewGuid().ToString();
-            string exePath;
+            string eventFileFolder;
             // Get path
             var command = new SqlCommand(@"use master
     select filename from sys.sysfiles where name = 'mastlog'", serverConnection);
             SqlDataReader dr = command.ExecuteReader();
             if (dr.Read()) {
-                exePath = dr.GetValue(0).ToString();
-                exePath = exePath.Substring(0, exePath.LastIndexOf(@"\"));
+                eventFileFolder = dr.GetValue(0).ToString();
+                eventFileFolder = eventFileFolder.Substring(0, eventFileFolder.LastIndexOf(@"\"));
             }
             else {
                 throw new Exception(BrasaFenResources.PathNotFound);
@@ -204,13 +204,13 @@ namespace SSAT.BrasaFen {
                      sqlserver.session_nt_username, sqlserver.username, sqlserver.session_id, package0.collect_system_time)
                      where error = 18451 or error = 18452 or error = 18456 or error = 18458 or error = 18459 or error = 18460 or error = 18461 or error = 18462 or error = 18463 or error = 18464 or error = 18465 or error = 18466 or error = 18467 or error = 18468 or error = 18470 or error = 18471 or error = 18486 or error = 18487 or error = 18488
                     )
-                    add target package0.asynchronous_file_target (set filename = '{0}\GALVEFEN_{1}.xel', metadatafile = '{0}\GALVEFEN_{1}.xem') with (startup_state = off)", EscapeSqlLiteral(exePath), xFileName),
+                    add target package0.asynchronous_file_target (set filename = '{0}\GALVEFEN_{1}.xel', metadatafile = '{0}\GALVEFEN_{1}.xem') with (startup_state = off)", EscapeSqlLiteral(eventFileFolder), xFileName),
                 Connection = serverConnection
             }.ExecuteNonQuery();
             // Start session
             var command2 = new SqlCommand(string.Format(@"if not exists(select * from sys.dm_xe_sessions where name='galvefen_session_{0}') alter event session [galvefen_session_{0}] on server state = start", xFileName), serverConnection);
             command2.ExecuteNonQuery();
-            return exePath;
+            return eventFileFolder;
         }
 
         private static string EscapeSqlLiteral(string value) {
@@ -239,7 +239,7 @@ namespace SSAT.BrasaFen {
 
             ReportDetails report = new ReportDetails();
             string xFileName = xEventSessionParams.XFileName;
-            string exePath = xEventSessionParams.ExePath;
+            string eventFileFolder = xEventSessionParams.EventFileFolder;
 
             try {
                 //monitor run starts here
@@ -252,7 +252,7 @@ namespace SSAT.BrasaFen {
                     CommandText = string.Format(@"while (select count(*) from sys.fn_xe_file_target_read_file('{0}\GALVEFEN_{1}*.xel', '{0}\GALVEFEN_{1}*.xem', null, null)) = 0
                                         begin
 	                                        WAITFOR DELAY '00:00:01' 
-                                        end", EscapeSqlLiteral(exePath), xFileName),
+                                        end", EscapeSqlLiteral(eventFileFolder), xFileName),
                     Connection = serverConnection,
                     CommandTimeout = 90
                 }.ExecuteNonQuery();
@@ -270,7 +270,7 @@ namespace SSAT.BrasaFen {
                         report.WriteFormat("{0,21}", elapsedTime);
 
                         // Write general statistics
-                        Analyse.GetStatistics(serverConnection, report, exePath, xFileName);
+                        Analyse.GetStatistics(serverConnection, report, eventFileFolder, xFileName);
 
                         // Print Delimeter
                         report.Write(BrasaFenResources.SeparatingLine);

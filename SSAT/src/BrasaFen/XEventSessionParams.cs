@@ -9,24 +9,24 @@ namespace SSAT.BrasaFen
     /// </summary>
     public class XEventSessionParams
     {
-        private string _exePath;
+        private string _eventFileFolder;
         /// <summary>
         /// Raw Int32 value; nothing in this class restricts its range or format.
         /// </summary>
-        private Int32 _lastTmpStmp;
+        private Int32 _lastRbEntryId;
         private string _xFileName;
         private SqlConnection _serverConnection;
 
-        public string ExePath
+        public string EventFileFolder
         {
-            get { return _exePath; }
-            set { _exePath = value; }
+            get { return _eventFileFolder; }
+            set { _eventFileFolder = value; }
         }
 
-        public Int32 LastTmpStamp
+        public Int32 LastRbEntryId
         {
-            get { return _lastTmpStmp; }
-            set { _lastTmpStmp = value; }
+            get { return _lastRbEntryId; }
+            set { _lastRbEntryId = value; }
         }
 
         public string XFileName

@@ -9,7 +9,7 @@ namespace SSAT.Controls
         private const String LoadingProgressIndicatorChar = ".";
         private const Int32 MaxIndicatorCharacters = 4;
 
-        private Int32 _сounter;
+        private Int32 _counter;
         private String[] _loadingTexts;
 
         public LoadingProgress()
@@ -42,9 +42,9 @@ namespace SSAT.Controls
         {
             // Incremented before indexing, so the first tick shows one dot, then two, three, none,
             // and round again.
-            _сounter++;
+            _counter++;
 
-            lblLoading.Text = _loadingTexts[_сounter % MaxIndicatorCharacters];
+            lblLoading.Text = _loadingTexts[_counter % MaxIndicatorCharacters];
         }
 
         public void Start()
@@ -68,7 +68,7 @@ namespace SSAT.Controls
         {
             tmrLoading.Enabled = false;
             // Reset so the next Start begins the cycle from one dot again.
-            _сounter = 0;
+            _counter = 0;
 
             Visible = false;
         }

@@ -258,8 +258,7 @@ namespace SSAT.Forms
                 Invoke(new StateChangeEventHandler(OnConnectionStateChange), sender, e);
                 return;
             }
-            ConnectionState state = e.CurrentState;
-            if (state == ConnectionState.Open)
+            if (e.CurrentState == ConnectionState.Open)
             {
                 SetConnectionStatusOnLine();
             }
