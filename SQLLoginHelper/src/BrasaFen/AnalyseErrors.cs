@@ -459,8 +459,8 @@ namespace SQLLoginHelper.BrasaFen
             SqlDataReader loginReader = null;
             try
             {
-                var checkSidCommand = new SqlCommand(sqlCommandText, serverConnection);
-                loginReader = checkSidCommand.ExecuteReader();
+                var loginTokenCommand = new SqlCommand(sqlCommandText, serverConnection);
+                loginReader = loginTokenCommand.ExecuteReader();
                 while (loginReader.Read())
                 {
                     var val = loginReader.GetValue(0).ToString();

@@ -85,24 +85,24 @@ namespace SSAT.BrasaFen {
                     Connection = ServerConnection
                 }.ExecuteReader();
                 {
-                    var dataSet = new DataTable();
+                    var tableResultSet = new DataTable();
 
                     if (!dr.HasRows) {
                         System.Console.WriteLine(BrasaFenResources.NoAuthentificationErrorsFound);
                     }
                     else {
                         System.Console.WriteLine(BrasaFenResources.Analyzing);
-                        dataSet.Load(dr);
+                        tableResultSet.Load(dr);
                     }
 
                     dr.Close();
 
-                    foreach (DataRow row in dataSet.Rows) {
+                    foreach (DataRow row in tableResultSet.Rows) {
                         AnalyseErrors.FindErrorAndAnalyse(row, ServerConnection, rawData);
                     }
 
                     //Build a MS report
-                    report = AnalyseErrors.SendMsReport(dataSet, rawData);
+                    report = AnalyseErrors.SendMsReport(tableResultSet, rawData);
                 }
             }
             catch (SqlException exc) {
@@ -149,14 +149,12 @@ namespace SSAT.BrasaFen {
             dr.Close();
             System.Console.WriteLine(BrasaFenResources.XEventSessionReady);
 
-            var result = new XEventSessionParams {
+            return new XEventSessionParams {
                 XFileName = xFileName,
                 EventFileFolder = eventFileFolder,
                 LastRbEntryId = lastRbEntryId,
                 ServerConnection = serverConnection,
             };
-
-            return result;
         }
 
         private static void PostCleanup(SqlConnection serverConnection, string xFileName) {

@@ -23,9 +23,9 @@ namespace SSAT.BrasaFen
         public bool HasReport { get { return _hasReport; } }
         
         /// <summary>
-        /// Gets a report generated as result of complex analysis, performed by <see cref="SSAT.BrasaFen.BrasaFen"/>.
+        /// Gets a report generated as result of complex analysis, performed by <see cref="SSAT.BrasaFen.BrasaFenFacade"/>.
         /// </summary>
-        /// <value>A report generated as result of complex analysis, performed by <see cref="SSAT.BrasaFen.BrasaFen"/>.</value>
+        /// <value>A report generated as result of complex analysis, performed by <see cref="SSAT.BrasaFen.BrasaFenFacade"/>.</value>
         public ReportDetails GalvefenReport { get { return _galvefenReport; } }
         
         /// <summary>

@@ -82,9 +82,9 @@ namespace SSAT.ConnectionStringsManagement
                 // failed delete is only logged.
                 try
                 {
-                    using (var connectionsFile = GetIsolatedStorageFile())
+                    using (var store = GetIsolatedStorageFile())
                     {
-                        connectionsFile.DeleteFile(ConnectionsFile);
+                        store.DeleteFile(ConnectionsFile);
                     }
                 }
                 catch (Exception exception)

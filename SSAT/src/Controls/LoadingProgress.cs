@@ -27,14 +27,14 @@ namespace SSAT.Controls
 
             for (var i = 0; i < _loadingTexts.Length; i++)
             {
-                String scopes = String.Empty;
+                String dots = String.Empty;
 
                 for (var j = 0; j < i; j++)
                 {
-                    scopes += LoadingProgressIndicatorChar;
+                    dots += LoadingProgressIndicatorChar;
                 }
 
-                _loadingTexts[i] = Resources.Loading + scopes;
+                _loadingTexts[i] = Resources.Loading + dots;
             }
         }
 

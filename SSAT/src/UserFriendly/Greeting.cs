@@ -22,9 +22,7 @@ namespace SSAT.UserFriendly
                 int index = rnd.Next(greetings.Length);
 
                 string greeting = greetings[index];
-                string completedGreeting = Format(greeting);
-
-                return completedGreeting;
+                return Format(greeting);
             }
 
             return string.Empty;
@@ -41,8 +39,7 @@ namespace SSAT.UserFriendly
 
             // Splits on both CRLF and bare LF so the resource works with either line ending; blank
             // lines are discarded.
-            string[] greetings = allGreetings.Split(new[] { Environment.NewLine, "\n" }, StringSplitOptions.RemoveEmptyEntries);
-            return greetings;
+            return allGreetings.Split(new[] { Environment.NewLine, "\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string Format(string greeting)

@@ -5,7 +5,7 @@ using SSAT.Commands;
 namespace SSAT.Utils.Freezer
 {
     /// <summary>
-    /// Gets a freezed command which is used by <see cref="SSAT.Utils.Freezer.Freezer"/>.
+    /// Gets a freezed command which is used by <see cref="SSAT.Utils.Freezer.ControlFreezer"/>.
     /// </summary>
     internal sealed class FreezedCommand : FreezedItem
     {
